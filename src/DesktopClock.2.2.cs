@@ -1,0 +1,238 @@
+/*
+ * Small helper objects carry the controls, the owning DesktopClock and captured values that
+ * settings-window event handlers and predicates read, so each field must be assigned before its
+ * handler runs. Favorite captions are rebuilt in place while the current selection is kept. World
+ * clock rows map back to region indexes and then resync the clock's appearance. The gradient and
+ * font dialogs redraw their preview whenever a slider or selection changes, and the dialog helpers
+ * close their window by setting DialogResult to true.
+ */
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Media;
+
+internal sealed partial class DesktopClock : Window {
+    private enum AlarmRepeat {
+        Disabled,
+        Daily,
+        Once
+    }
+
+    private sealed partial class ag {
+        // Favorite layout: fixed order, one compact chooser, one paired action.
+        public void oe() {
+            // SelectedIndex is -1 when nothing is selected, so it is clamped to 0 and restored
+            // after the captions are rewritten.
+            int e = Math.Max(0, picker.SelectedIndex);
+            for (int @as = 0; @as < FavoriteCount; @as++) {
+                string by = L("お気に入り ", "Favorite ") + (@as + 1);
+                // When settings do not persist, every slot reads as empty.
+                string @do = ny.persistentSettings ? ReadFavorite(@as + 1) : null;
+                string @if = ReadFavoriteName(@do);
+                // Captions come out as, for example, "Favorite 2 (empty)" or "Favorite 2 · name";
+                // an empty stored name adds nothing.
+                if (@do == null) by += L("（未登録）", " (empty)");
+                else if (@if.Length != 0) by += " · " + @if;
+                // Items are added only while the list is shorter than FavoriteCount and replaced
+                // only when their text differs, so unchanged captions leave the list untouched.
+                if (@as >= picker.Items.Count) picker.Items.Add(by);
+                else if (!Equals(picker.Items[@as], by)) picker.Items[@as] = by;
+            }
+            picker.SelectedIndex = e;
+            // The name field is refreshed only when the selected slot differs from the one it last
+            // showed.
+            if (namedSlot != slot()) updateName();
+            // Load is enabled only when settings persist and the selected slot holds a stored
+            // favorite.
+            load.IsEnabled = ny.persistentSettings && ReadFavorite(slot()) != null;
+        }
+    }
+    private sealed class ah {
+        public int visibleTimeSize;
+        public ah() {
+        }
+        public bool of(int size) {
+            // Accepts sizes from a quarter to a half of visibleTimeSize, inclusive; with 80, sizes
+            // 20 through 40 pass.
+            return size >= visibleTimeSize / 4.0 && size <= visibleTimeSize / 2.0;
+        }
+    }
+    private sealed class ai {
+        public ah og;
+        public FontFamily font;
+        public ai() {
+        }
+        /// <summary>
+        /// Ordinal, case-insensitive comparison against the captured font's Source.
+        /// </summary>
+        public bool oh(string name) { return string.Equals(name, font.Source, StringComparison.OrdinalIgnoreCase); }
+    }
+    private sealed class aj {
+        public System.TimeZoneInfo zone;
+        public aj() {
+        }
+        /// <summary>
+        /// Matches by identical time-zone rules rather than by Id, so zones with different Ids but
+        /// the same rules both match.
+        /// </summary>
+        public bool oi(WorldRegion item) { return item.Zone.HasSameRules(zone); }
+    }
+    private sealed class ak {
+        public CheckBox enabled;
+        public StackPanel regionControls;
+        public ComboBox region;
+        public DesktopClock oj;
+        public ak() {
+        }
+        /// <summary>
+        /// The world clock toggle is enabled only outside compact mode and only when at least one
+        /// region exists.
+        /// </summary>
+        public void ok() { enabled.IsEnabled = !oj.compactMode && WorldRegions.Count > 0; }
+        public int ol() { return SelectedWorldRegionRow(region, oj.worldRegionIndex); }
+        public void om(int choice) {
+            ComboBoxItem item = region.Items[choice] as ComboBoxItem;
+            // Rows that are not ComboBoxItem, have no int Tag or are disabled are ignored; the
+            // Tag, not the row position, is the index into WorldRegions.
+            if (item == null || !(item.Tag is int) || !item.IsEnabled) return;
+            oj.worldRegionIndex = (int)item.Tag;
+            oj.SyncWorldClockAppearance();
+        }
+        public void oo() {
+            regionControls.Visibility = oj.worldClockMode ? Visibility.Visible : Visibility.Collapsed;
+            // An index past the end of WorldRegions yields an empty tooltip instead of throwing.
+            region.ToolTip = oj.worldRegionIndex < WorldRegions.Count ? WorldRegionChoice(WorldRegions[oj.worldRegionIndex]) : "";
+        }
+    }
+    private sealed class al {
+        public Action action;
+        public al() {
+        }
+        public void op(object sender, RoutedEventArgs e) {
+            action();
+        }
+    }
+    private sealed class am {
+        public int request;
+        public Expander expander;
+        public ScrollViewer scroll;
+        public DesktopClock oq;
+        public am() {
+        }
+        public void os() {
+            // Scrolls only if no newer help request has replaced this one, this expander is still
+            // the manual one and open, and the tab at index 4 is selected.
+            if (request != oq.helpNavigationRequest || oq.manualExpander != expander || !expander.IsExpanded || oq.settingsTabs.SelectedIndex != 4) return;
+            // Layout is updated first so ScrollToTop works on the expanded content's current
+            // extent.
+            scroll.UpdateLayout();
+            scroll.ScrollToTop();
+        }
+    }
+    private sealed class an {
+        public DesktopClock ot;
+        public string topic;
+        public an() {
+        }
+        public void ou(object sender, RoutedEventArgs e) {
+            // Marking the event handled stops it from bubbling to outer handlers.
+            e.Handled = true;
+            ot.ShowHelp(topic);
+        }
+    }
+    private sealed class ao {
+        /// <summary>
+        /// Filled through the two setters below, which serve as color callbacks.
+        /// </summary>
+        public Color start;
+        public Color end;
+        public ao() {
+        }
+        public void ov(Color color) { start = color; }
+        public void ow(Color color) { end = color; }
+    }
+    private sealed class ap {
+        public ComboBox picker;
+        public Border preview;
+        public Slider slider;
+        public string offsetLabel;
+        public Label label;
+        public Action updatePreview;
+        public Window dialog;
+        public Color start;
+        public Color end;
+        public ap() {
+        }
+        public void ox() {
+            // Truncates to a whole percent, e.g. 37.8 becomes 37, and the same value drives both
+            // the label and the brush.
+            int offset = (int)slider.Value;
+            label.Content = offsetLabel + " (" + offset.ToString(CultureInfo.CurrentCulture) + "%)";
+            // The picker's index selects the gradient kind passed to MakeGradientBrush.
+            preview.Background = MakeGradientBrush(start, end, picker.SelectedIndex, offset);
+        }
+        public void oy(object sender, RoutedPropertyChangedEventArgs<double> e) {
+            updatePreview();
+        }
+        public void oz(object sender, SelectionChangedEventArgs e) {
+            updatePreview();
+        }
+        public void pa(object sender, RoutedEventArgs e) {
+            // Setting DialogResult closes the dialog and makes ShowDialog return true.
+            dialog.DialogResult = true;
+        }
+        public void pb(object sender, RoutedEventArgs e) {
+            picker.Focus();
+        }
+    }
+    private sealed class ar {
+        public List<FontFamily> fontNames;
+        public ComboBox picker;
+        public TextBlock preview;
+        public Action updatePreview;
+        public Window dialog;
+        public DesktopClock pc;
+        public bool clockFont;
+        public ar() {
+        }
+        /// <summary>
+        /// Compares against the time font or the date font depending on clockFont, ignoring case.
+        /// </summary>
+        public bool pd(FontFamily font) { return string.Equals(font.Source, clockFont ? pc.CurrentAppearance.timeFontName : pc.dateFontName, StringComparison.OrdinalIgnoreCase); }
+        public void pe() {
+            // Row 0 maps to the system message font, so row i shows fontNames[i - 1].
+            preview.FontFamily = picker.SelectedIndex > 0 ? fontNames[picker.SelectedIndex - 1] : SystemFonts.MessageFontFamily;
+            // Weight and style copy the live time or date text, so only the family differs in the
+            // preview.
+            preview.FontWeight = clockFont ? pc.time.FontWeight : pc.date.FontWeight;
+            preview.FontStyle = clockFont ? pc.time.FontStyle : pc.date.FontStyle;
+        }
+        public void pf(object sender, SelectionChangedEventArgs e) {
+            updatePreview();
+        }
+        public void pg(object sender, RoutedEventArgs e) {
+            dialog.DialogResult = true;
+        }
+    }
+    private sealed class au {
+        public Window dialog;
+        public ListBox picker;
+        public au() {
+        }
+        public void ph(object sender, RoutedEventArgs e) {
+            dialog.DialogResult = true;
+        }
+        public void pi(object sender, System.Windows.Input.MouseButtonEventArgs e) {
+            // A press closes the dialog only when it lands inside a ListBoxItem, so clicks on
+            // blank space or the scrollbar do nothing.
+            if (ItemsControl.ContainerFromElement(picker, e.OriginalSource as DependencyObject) is ListBoxItem) dialog.DialogResult = true;
+        }
+        public void pj(object sender, RoutedEventArgs e) {
+            // Puts keyboard focus on the list so its selection can be changed with the keyboard at
+            // once.
+            picker.Focus();
+        }
+    }
+}
