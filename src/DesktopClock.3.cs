@@ -26,50 +26,6 @@ using System.Xml.Serialization;
 using WinForms = System.Windows.Forms;
 
 internal sealed partial class DesktopClock : Window {
-  /// <summary>
-  /// Key passed to ReadStoredSettings and WriteStoredSettings for the alarm settings string.
-  /// </summary>
-  private const string AlarmSettingsValue = "Alarms";
-  /// <summary>
-  /// When the stored string starts with this prefix, scheduler mode is on; the prefix is stripped
-  /// before the alarm lines are parsed.
-  /// </summary>
-  private const string ScheduledAlarmPrefix = "scheduler\n";
-  private const int FavoriteCount = 10;
-  private const string SettingsBorderBrushKey = "SettingsBorder";
-  /// <summary>
-  /// Bits 0 to 6 set, one per DayOfWeek value (Sunday is bit 0), so every weekday is included.
-  /// </summary>
-  private const int AllAlarmWeekdays = 127;
-  private readonly TextBlock date;
-  private readonly TextBlock time;
-  private bool useAlarmScheduler;
-  /// <summary>
-  /// Ring lengths in seconds; a row's Duration combo index selects from this array, and loaded
-  /// durations must be one of these values.
-  /// </summary>
-  private static readonly int[] AlarmDurations = { 30, 60, 180, 300 };
-  private static readonly string AlarmSoundsFolder = Path.Combine(AppContext.BaseDirectory, "Alarm Sounds");
-  /// <summary>
-  /// Three slots that match the three editor rows by index.
-  /// </summary>
-  private readonly AlarmPreset[] alarms;
-  /// <summary>
-  /// Per-slot date that Save compares with today; LoadAlarms resets every entry to
-  /// DateTime.MinValue.
-  /// </summary>
-  private readonly DateTime[] alarmLastDates;
-  private readonly Button alarmStop;
-  /// <summary>
-  /// This and the other delegate fields below are assigned inside BuildAlarmEditor and capture its
-  /// controls, so they are null until the editor has been built.
-  /// </summary>
-  private Action closeAlarmEditor;
-  private Action resetAlarmSaveState;
-  private Action<int> oneTimeAlarmConsumed;
-  private readonly bool persistentSettings;
-  private Func<Action> captureAlarmDraft;
-  private Action<AlarmEditorDraft> restoreAlarmDraft;
 
   private void BuildAlarmEditor(ContentControl editor) {
     // The sounds folder is created only when settings persist.
