@@ -23,6 +23,39 @@ internal sealed partial class DesktopClock : Window
 {
     private sealed partial class AlarmEditorScope
     {
+        public DesktopClock clock;
+        public Action<DateTime> validate;
+        public Button save;
+        public AlarmEditorRow[] rows;
+        public CheckBox scheduled;
+        public StackPanel root;
+        public string savedEditorState;
+        public Func<string> editorState;
+
+        /// <summary>
+        /// Carries one save's new presets and scheduler flags to the Task Scheduler calls, which
+        /// run on a worker thread.
+        /// </summary>
+        private sealed class SaveContext
+        {
+            public AlarmEditorScope scope;
+            public AlarmPreset[] updated;
+            public bool enableScheduler, previouslyScheduled;
+
+            public bool RegisterTask()
+            {
+                return TryConfigureAlarmTask(updated, enableScheduler);
+            }
+
+            /// <summary>
+            /// Puts the task back as it was, from the alarms that the failed save left unchanged.
+            /// </summary>
+            public bool RestoreTask()
+            {
+                return TryConfigureAlarmTask(scope.clock.alarms, previouslyScheduled);
+            }
+        }
+
         public async void SaveAlarms(object sender, RoutedEventArgs e)
         {
             // The context carries the new presets and scheduler flags into RegisterTask and

@@ -418,7 +418,7 @@ internal sealed partial class DesktopClock : Window {
 		SettingsHeading(panel, L("アラーム", AlarmSettingsValue), null);
 		ContentControl editor = new ContentControl { HorizontalContentAlignment = HorizontalAlignment.Stretch };
 		editor.IsVisibleChanged += delegate {
-			if (editor.Content == null) BuildAlarmEditors(); else alarmPreviewTimer.Stop();
+			if (editor.Content == null) BuildAlarmEditor(editor); else StopAlarmPreview();
 		};
 		panel.Children.Add(editor);
 	}

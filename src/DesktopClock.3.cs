@@ -1,10 +1,10 @@
 /*
  * Builds and drives an editor for three alarms, and loads, saves and reconciles the alarm settings
  * behind it. BuildAlarmEditor creates one row of controls per slot through AddAlarmEditorRow and
- * revalidates them on every change and once a second. Its Save handler checks for conflicts,
- * rebuilds the alarms array, writes a newline-separated settings string, and then creates or
- * removes Task Scheduler tasks. It also assigns closures over the editor's controls to the
- * delegate fields, which stay null until it has run. LoadAlarms parses the stored string, and
+ * revalidates them on every change and once a second. Its Save button runs
+ * AlarmEditorScope.SaveAlarms, which stores the alarms and updates the Task Scheduler task. It
+ * also assigns closures over the editor's controls to the delegate fields, which stay null until
+ * it has run. LoadAlarms parses the stored string, and
  * NextAlarmTime turns minutes-of-day plus a DayOfWeek bitmask into the next ring time.
  */
 using System;
@@ -45,7 +45,7 @@ internal sealed partial class DesktopClock : Window {
     buttons.Children.Add(stop);
     Button save = new Button { Content = L("保存", "Save"), MinWidth = 75, MinHeight = 28, Padding = new Thickness(6, 3, 6, 3), IsDefault = true };
     Button cancel = new Button { Content = L("キャンセル", "Cancel"), MinWidth = 85, MinHeight = 28, Padding = new Thickness(6, 3, 6, 3), Margin = new Thickness(8, 0, 0, 0) };
-    cancel.Click += delegate { closeAlarmEditor(); };
+    cancel.Click += delegate { closeAlarmEditor(); BuildAlarmEditor(editor); };
     buttons.Children.Add(save);
     buttons.Children.Add(cancel);
     TextBlock warning = new TextBlock {
@@ -85,7 +85,7 @@ internal sealed partial class DesktopClock : Window {
     for (int index = 0; index < rows.Length; index++) rows[index] = AddAlarmEditorRow(help, index, alarms[index], openedAt);
 
     editor.Content = root;
-    string savedEditorState = null;
+    AlarmEditorScope scope = new AlarmEditorScope { clock = this, save = save, rows = rows, scheduled = scheduled, root = root };
     Func<string> editorState = delegate {
       var state = new StringBuilder();
       state.Append(scheduled.IsChecked == true ? '{' : '}');
@@ -98,25 +98,28 @@ internal sealed partial class DesktopClock : Window {
       }
       return state.ToString();
     };
-    // Builds the warning text for the current selections. Disabled rows (index 0) are skipped, and
-    // a Once row (index 2) with no weekday gets its own message. Two Daily rows at the same minute
-    // report a same-time clash. Two Once rows whose weekday masks do not overlap are never
-    // compared. Any other pair clashes when their next ring times are less than 3 minutes apart.
-    // Once a row has a clash, later rows are not compared with it.
+    scope.editorState = editorState;
+    // Builds the warning text for the current selections. Disabled rows (index 0) are skipped, a
+    // Daily row (index 1) with no weekday gets its own message, and so does a Once row (index 2)
+    // whose minute has already started. Two Once rows at the same minute report a same-time clash.
+    // Two Daily rows whose weekday masks do not overlap are never compared. Any other pair clashes
+    // when their next ring times are less than 3 minutes apart. Once a row has a clash, later rows
+    // are not compared with it. Save is enabled only with no message and unsaved changes.
     Action<DateTime> validateAlarmEditor = now => {
       var messages = new List<string>();
       for (int first = 0; first < rows.Length; first++) {
         if (rows[first].Repeat.SelectedIndex == 0) continue;
-        if (rows[first].Repeat.SelectedIndex == 2 && GetAlarmWeekdays(rows[first]) == 0) { messages.Add(string.Format(L("アラーム {0}: 曜日を1つ以上選んでください。", "Alarm {0}: Select at least one weekday."), first + 1)); continue; }
+        if (rows[first].Repeat.SelectedIndex == 1 && GetAlarmWeekdays(rows[first]) == 0) { messages.Add(string.Format(L("アラーム {0}: 曜日を1つ以上選んでください。", "Alarm {0}: Select at least one weekday."), first + 1)); continue; }
+        if (rows[first].Repeat.SelectedIndex == 2 && !IsFutureAlarmTime(now, GetAlarmMinutes(rows[first]))) { messages.Add(string.Format(L("アラーム {0}: 今日のこれからの時刻を選んでください。", "Alarm {0}: Choose a time later today."), first + 1)); continue; }
         for (int second = first + 1; second < rows.Length; second++) {
-          if (rows[second].Repeat.SelectedIndex == 0) continue;
-          if (rows[second].Repeat.SelectedIndex == 1 && rows[first].Repeat.SelectedIndex == 1) { if (GetAlarmMinutes(rows[first]) == GetAlarmMinutes(rows[second])) { messages.Add(string.Format(L("アラーム {0} と {1} が同じ時刻です。", "Alarms {0} and {1} are at the same time."), first + 1, second + 1)); break; } continue; }
-          if (rows[second].Repeat.SelectedIndex == 2 && rows[first].Repeat.SelectedIndex == 2 &&
+          if (rows[second].Repeat.SelectedIndex == 0 || (rows[second].Repeat.SelectedIndex == 1 && GetAlarmWeekdays(rows[second]) == 0)) continue;
+          if (rows[second].Repeat.SelectedIndex == 2 && rows[first].Repeat.SelectedIndex == 2) { if (GetAlarmMinutes(rows[first]) == GetAlarmMinutes(rows[second])) { messages.Add(string.Format(L("アラーム {0} と {1} が同じ時刻です。", "Alarms {0} and {1} are at the same time."), first + 1, second + 1)); break; } continue; }
+          if (rows[second].Repeat.SelectedIndex == 1 && rows[first].Repeat.SelectedIndex == 1 &&
               (GetAlarmWeekdays(rows[first]) & GetAlarmWeekdays(rows[second])) == 0) continue;
-          // Only Once rows use their weekday mask; every other repeat mode counts as ringing on
+          // Only Daily rows use their weekday mask; every other repeat mode counts as ringing on
           // all seven days.
-          DateTime firstTime = NextAlarmTime(now, GetAlarmMinutes(rows[first]), rows[first].Repeat.SelectedIndex == 2 ? GetAlarmWeekdays(rows[first]) : AllAlarmWeekdays);
-          DateTime secondTime = NextAlarmTime(now, GetAlarmMinutes(rows[second]), rows[second].Repeat.SelectedIndex == 2 ? GetAlarmWeekdays(rows[second]) : AllAlarmWeekdays);
+          DateTime firstTime = NextAlarmTime(now, GetAlarmMinutes(rows[first]), rows[first].Repeat.SelectedIndex == 1 ? GetAlarmWeekdays(rows[first]) : AllAlarmWeekdays);
+          DateTime secondTime = NextAlarmTime(now, GetAlarmMinutes(rows[second]), rows[second].Repeat.SelectedIndex == 1 ? GetAlarmWeekdays(rows[second]) : AllAlarmWeekdays);
           // Example: now 06:58, row 1 at 07:00 and row 2 at 07:02 on all days; the next times are
           // 2 minutes apart, so the warning is added.
           if (firstTime >= secondTime ? firstTime - secondTime < TimeSpan.FromMinutes(3) : secondTime - firstTime < TimeSpan.FromMinutes(3)) { messages.Add(string.Format(L("アラーム {0} と {1} は3分以内に鳴ります。", "Alarms {0} and {1} are within 3 minutes of each other."), first + 1, second + 1)); break; }
@@ -127,7 +130,9 @@ internal sealed partial class DesktopClock : Window {
       // takes no space.
       warning.Foreground = messages.Count == 0 ? Brushes.Transparent : Brushes.Red;
       warning.Visibility = messages.Count == 0 ? Visibility.Collapsed : Visibility.Visible;
+      save.IsEnabled = messages.Count == 0 && editorState() != scope.savedEditorState;
     };
+    scope.validate = validateAlarmEditor;
     // Every control change re-enables Save, restores its caption and revalidates.
     resetAlarmSaveState = delegate {
       save.IsEnabled = true;
@@ -149,238 +154,54 @@ internal sealed partial class DesktopClock : Window {
     // current while the editor is visible.
     var warningTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(1) };
     warningTimer.Tick += delegate { validateAlarmEditor(DateTime.Now); };
+    scope.savedEditorState = editorState();
     validateAlarmEditor(DateTime.Now);
     if (root.IsVisible) warningTimer.Start();
-    // Save runs in this order: weekday check, conflict check, in-memory update, settings write,
-    // then Task Scheduler update. Each failing check shows a dialog and returns with the editor
-    // still open.
-    save.Click += delegate {
-      DateTime now = DateTime.Now;
-      foreach (AlarmEditorRow row in rows) {
-        if (row.Repeat.SelectedIndex == 2 && GetAlarmWeekdays(row) == 0) {
-          new AlarmDialog(string.Format(L("アラーム {0}: 曜日を1つ以上選んでください。", "Alarm {0}: Select at least one weekday."), Array.IndexOf(rows, row) + 1), AlarmDialogMode.OK).ShowDialog();
-          return;
-        }
-      }
-      if (scheduled.IsChecked == true && TaskSchedulerAlarms.IsSupported)
-        TaskSchedulerAlarms.CreateWritableFolder();
-      // Repeats the live validation as a blocking check; the first conflicting pair stops the
-      // save.
-      for (int first = 0; first < rows.Length; first++) {
-        if (rows[first].Repeat.SelectedIndex == 0) continue;
-        for (int second = first + 1; second < rows.Length; second++) {
-          if (rows[second].Repeat.SelectedIndex == 0) continue;
-          bool sameTime = rows[first].Repeat.SelectedIndex == 1 && rows[second].Repeat.SelectedIndex == 1 && GetAlarmMinutes(rows[first]) == GetAlarmMinutes(rows[second]);
-          bool withinThree = false;
-          if (rows[first].Repeat.SelectedIndex != 2 || rows[second].Repeat.SelectedIndex != 2 || (GetAlarmWeekdays(rows[first]) & GetAlarmWeekdays(rows[second])) != 0) {
-            DateTime firstTime = NextAlarmTime(now, GetAlarmMinutes(rows[first]), rows[first].Repeat.SelectedIndex == 2 ? GetAlarmWeekdays(rows[first]) : AllAlarmWeekdays);
-            DateTime secondTime = NextAlarmTime(now, GetAlarmMinutes(rows[second]), rows[second].Repeat.SelectedIndex == 2 ? GetAlarmWeekdays(rows[second]) : AllAlarmWeekdays);
-            withinThree = firstTime >= secondTime ? firstTime - secondTime < TimeSpan.FromMinutes(3) : secondTime - firstTime < TimeSpan.FromMinutes(3);
-          }
-          if (sameTime || withinThree) {
-            string message = sameTime ? string.Format(L("アラーム {0} と {1} が同じ時刻です。", "Alarms {0} and {1} are at the same time."), first + 1, second + 1) : string.Format(L("アラーム {0} と {1} は3分以内に鳴ります。", "Alarms {0} and {1} are within 3 minutes of each other."), first + 1, second + 1);
-            new AlarmDialog(message, AlarmDialogMode.OK).ShowDialog();
-            return;
-          }
-        }
-      }
-      // One line per slot, each with seven pipe-separated fields in the order appended below,
-      // preceded by ScheduledAlarmPrefix in scheduler mode.
-      var settings = new StringBuilder();
-      useAlarmScheduler = scheduled.IsChecked == true;
-      if (useAlarmScheduler) settings.Append(ScheduledAlarmPrefix);
-      for (int index = 0; index < rows.Length; index++) {
-        int minutes = GetAlarmMinutes(rows[index]);
-        int weekdays = rows[index].Repeat.SelectedIndex == 2 ? GetAlarmWeekdays(rows[index]) : AllAlarmWeekdays;
-        // The slot counts as already handled today when it rang today, or when its time and
-        // weekdays are unchanged and its stored LastDate is today. Only then is today's date saved
-        // as LastDate; changing the time or weekdays clears it.
-        bool currentAlarm = alarmLastDates[index].Date == now.Date ||
-          (alarms[index].Minutes == minutes && alarms[index].Weekdays == weekdays && alarms[index].LastDate == now.Date);
-        alarms[index] = new AlarmPreset { Repeat = (AlarmRepeat)rows[index].Repeat.SelectedIndex,
-          Minutes = minutes,
-          Duration = AlarmDurations[rows[index].Duration.SelectedIndex],
-          AudioName = rows[index].Sound.SelectedIndex <= 0 ? "" : (string)rows[index].Sound.SelectedItem,
-          Weekdays = weekdays,
-          LastDate = currentAlarm ? now.Date : default(DateTime),
-          Blink = rows[index].Blink.SelectedIndex };
-        settings.Append(rows[index].Repeat.SelectedIndex).Append('|').Append(minutes).Append('|')
-          .Append(AlarmDurations[rows[index].Duration.SelectedIndex]).Append('|')
-          .Append(EncodeText(alarms[index].AudioName)).Append('|').Append(alarms[index].Weekdays).Append('|')
-          .Append(currentAlarm ? now.Date.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) : "")
-          .Append('|').Append(alarms[index].Blink);
-        if (index + 1 < rows.Length) settings.Append('\n');
-      }
-      // Only an access failure is caught here; it shows its message and leaves the editor open, so
-      // no tasks are touched.
-      if (persistentSettings)
-        try {
-          WriteStoredSettings(AlarmSettingsValue, settings.ToString());
-        } catch (UnauthorizedAccessException exception) {
-          new AlarmDialog(exception.Message, AlarmDialogMode.OK).ShowDialog();
-          return;
-        }
-      bool scheduledAlarmsSaved = true;
-      string scheduleError = "";
-      if (scheduled.IsChecked == true && TaskSchedulerAlarms.IsSupported) {
-        if (TaskSchedulerAlarms.CreateWritableFolder()) {
-          for (int index = 0; index < alarms.Length; index++) {
-            if (alarms[index].Repeat == AlarmRepeat.Disabled) continue;
-            // Example: Minutes 450 gives a start time of 7:30.
-            var range = new TaskTimeRange { Enabled = true, Local = true, StartTime = new TaskTime(alarms[index].Minutes / 60, alarms[index].Minutes % 60) };
-            if (alarms[index].Blink == 0) range.DurationHours = (short)(alarms[index].Duration / 3600);
-            else range.DurationMinutes = (short)Math.Max(1, alarms[index].Duration / 60);
-            int[] grown = TaskSchedulerAlarms.GrowNewTimeArray(new[] { range });
-            dynamic definition = TaskSchedulerAlarms.NewTask();
-            TaskSchedulerAlarms.SetRegistrationInfo(definition,
-              L("時計アラーム予約", "Clock alarm reservation"),
-              string.Format(L("アラーム {0} の予約を管理します。Windowsサインイン中にイベントで実行し、プログラムをControl経由で呼び出します。", "Manages reservations for alarm {0}. Windows runs it at Windows sign-in and calls the program through Control."), index + 1));
-            TaskSchedulerAlarms.SetMultipleInstancesPolicy(definition);
-            TaskSchedulerAlarms.SetDisallowStartIfOnBatteries(definition, false);
-            definition.settings.StopIfGoingOnBatteries = false;
-            TaskSchedulerAlarms.SetStartWhenAvailable(definition, true);
-            definition.settings.WakeToRun = true;
-            int windowsMajor = Environment.OSVersion.Version.Major;
-            if (windowsMajor >= 10)
-              TaskSchedulerAlarms.SetExpandedScheduleDateModel(definition);
-            FieldInfo everyoneUsers = typeof(TaskSchedulerAlarms).GetField("EV_ALL_USERS", BindingFlags.Static | BindingFlags.NonPublic);
-            TaskSchedulerAlarms.SetEmptyBootTrigger(definition, (string)everyoneUsers.GetValue(null), "PT1M", true);
-            TaskSchedulerAlarms.AppendGeneratedCalendarTrigger(definition, grown, alarms[index].Repeat, index, alarms[index].Minutes, alarms[index].Weekdays);
-            // The action runs DesktopClockAlarm.exe from the running executable's folder, passing
-            // the 1-based slot number after --trigger.
-            object action = TaskSchedulerAlarms.NewExecAction(Process.GetCurrentProcess().MainModule.FileName.Replace("DesktopClock.exe", "DesktopClockAlarm.exe"),
-              "--trigger " + (index + 1));
-            TaskSchedulerAlarms.SetWorkingDirectory(action, AppContext.BaseDirectory);
-            dynamic taskService = TaskSchedulerAlarms.NewScheduleService();
-            taskService.Connect();
-            dynamic taskFolder = taskService.GetFolder(TaskSchedulerAlarms.Folder);
-            try {
-              // A COMException with any other error code propagates out of the handler.
-              taskFolder.RegisterTaskDefinition(TaskSchedulerAlarms.TaskName(index), definition, 6,
-                Environment.UserName, null, 3, null);
-            } catch (COMException exception) {
-              if (exception.ErrorCode != WindowsTaskAlarms.SchedulerAccessDenied) throw;
-              // On access denied, any task under this slot-numbered name or the current name is
-              // deleted before the definition is registered again under the slot-numbered name.
-              string legacyName = (index + 1) + "時計アラーム";
-              DeleteAlarmTaskIfPresent(taskFolder, legacyName);
-              DeleteAlarmTaskIfPresent(taskFolder, TaskSchedulerAlarms.TaskName(index));
-              taskFolder.RegisterTaskDefinition(legacyName, definition, 6, Environment.UserName, null, 3, null);
-            }
-          }
-        }
-      }
-      // Scheduler mode removes the legacy tasks, and turning it off removes the current ones. A
-      // COM failure here does not undo the saved settings; it is reported and the editor still
-      // closes.
-      if (scheduled.IsChecked == true && TaskSchedulerAlarms.IsSupported) {
-        try {
-          TaskSchedulerAlarms.RemoveLegacyScheduledAlarms();
-        } catch (COMException exception) {
-          scheduledAlarmsSaved = false;
-          scheduleError = exception.Message;
-        }
-      } else {
-        try {
-          TaskSchedulerAlarms.RemoveCurrentScheduledAlarms();
-        } catch (COMException exception) {
-          scheduledAlarmsSaved = false;
-          scheduleError = exception.Message;
-        }
-      }
-      if (!scheduledAlarmsSaved) {
-        new AlarmDialog(string.Format(L("アラーム設定は保存しましたが、予約の更新に失敗しました。\r\n\r\n{0}", "Alarm settings were saved, but updating Task Scheduler failed.\r\n\r\n{0}"), scheduleError), AlarmDialogMode.OK).ShowDialog();
-      }
-      closeAlarmEditor();
-    };
+    // Save validates again, stores the three alarms and updates the Task Scheduler task
+    // (AlarmEditorScope.SaveAlarms).
+    save.Click += scope.SaveAlarms;
     // Runs when a Once alarm has fired, and only when the slot index is in range and the row still
-    // shows Once. It resets the in-memory slot to the disabled default (07:00, all weekdays) and
-    // sets the row to Disabled, which through SelectionChanged also re-enables Save and
-    // revalidates.
+    // shows Once. The caller has already stored the slot's disabled copy; this sets the row to
+    // Disabled, which through SelectionChanged also revalidates.
     oneTimeAlarmConsumed = remembered => {
       if (remembered < 0 || remembered >= rows.Length || rows[remembered].Repeat.SelectedIndex != 2) return;
-      alarms[remembered] = new AlarmPreset { Repeat = AlarmRepeat.Disabled, Minutes = 7 * 60, Duration = FavoriteCount, AudioName = "", Weekdays = AllAlarmWeekdays, Blink = 0 };
       rows[remembered].Repeat.SelectedIndex = 0;
-      if (!persistentSettings) return;
-      // Rewrites only this slot in the stored string, keeping the other lines and the scheduler
-      // prefix as stored.
-      var persistedAlarms = new AlarmPreset[3];
-      string stored = ReadStoredSettings(AlarmSettingsValue) ?? "";
-      bool storedScheduled = stored.StartsWith(ScheduledAlarmPrefix, StringComparison.Ordinal);
-      if (storedScheduled) stored = stored.Substring(ScheduledAlarmPrefix.Length);
-      string[] lines = stored.Split('\n');
-      for (int line = 0; line < persistedAlarms.Length; line++) persistedAlarms[line] = PersistedAlarm(line < lines.Length ? lines[line].Split('|') : new string[0]);
-      // The stored slot is replaced only while it is still Once and its minutes equal the
-      // in-memory slot's minutes.
-      if (persistedAlarms[remembered].Repeat == AlarmRepeat.Once && persistedAlarms[remembered].Minutes == alarms[remembered].Minutes)
-        persistedAlarms[remembered] = new AlarmPreset { Repeat = AlarmRepeat.Disabled, Minutes = 7 * 60, Duration = FavoriteCount, AudioName = "", Weekdays = AllAlarmWeekdays, Blink = 0 };
-      var persisted = new StringBuilder();
-      if (storedScheduled) persisted.Append(ScheduledAlarmPrefix);
-      for (int line = 0; line < persistedAlarms.Length; line++) {
-        persisted.Append((int)persistedAlarms[line].Repeat).Append('|').Append(persistedAlarms[line].Minutes).Append('|')
-          .Append(persistedAlarms[line].Duration).Append('|').Append(EncodeText(persistedAlarms[line].AudioName)).Append('|')
-          .Append(persistedAlarms[line].Weekdays).Append('|')
-          .Append(persistedAlarms[line].LastDate == DateTime.MinValue ? "" : persistedAlarms[line].LastDate.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture))
-          .Append('|').Append(persistedAlarms[line].Blink);
-        if (line + 1 < persistedAlarms.Length) persisted.Append('\n');
-      }
-      // An access failure here is ignored; the in-memory reset still stands.
-      try { WriteStoredSettings(AlarmSettingsValue, persisted.ToString()); } catch (UnauthorizedAccessException) { }
     };
     // The validation timer runs only while the editor is visible.
     root.IsVisibleChanged += delegate { if (root.IsVisible) warningTimer.Start(); else warningTimer.Stop(); };
-    // Applies an AlarmEditorDraft's selections and weekday checks to the rows and the scheduler
-    // box.
+    // Applies an AlarmEditorDraft's selections, weekday checks and saved state to the rows and the
+    // scheduler box. Each row holds hour, minute, repeat, duration and blink indexes, then the
+    // weekday mask; the sound is selected by name.
     restoreAlarmDraft = draft => {
       scheduled.IsChecked = draft.Scheduled;
       for (int index = 0; index < rows.Length; index++) {
-        rows[index].Hour.SelectedIndex = draft.Rows[index].Hour;
-        rows[index].Minute.SelectedIndex = draft.Rows[index].Minute;
-        rows[index].Repeat.SelectedIndex = draft.Rows[index].Repeat;
-        rows[index].Duration.SelectedIndex = draft.Rows[index].Duration;
-        rows[index].Blink.SelectedIndex = draft.Rows[index].Blink;
-        rows[index].Sound.SelectedIndex = draft.Rows[index].Sound;
-        for (int weekday = 0; weekday < rows[index].Weekdays.Length; weekday++) rows[index].Weekdays[weekday].IsChecked = draft.Rows[index].Weekdays[weekday];
+        rows[index].Hour.SelectedIndex = draft.Rows[index][0];
+        rows[index].Minute.SelectedIndex = draft.Rows[index][1];
+        rows[index].Repeat.SelectedIndex = draft.Rows[index][2];
+        rows[index].Duration.SelectedIndex = draft.Rows[index][3];
+        rows[index].Blink.SelectedIndex = draft.Rows[index][4];
+        PopulateAlarmSoundChoices(rows[index].Sound, draft.Sounds[index]);
+        for (int weekday = 0; weekday < rows[index].Weekdays.Length; weekday++) rows[index].Weekdays[weekday].IsChecked = (draft.Rows[index][5] & (1 << weekday)) != 0;
       }
+      scope.savedEditorState = draft.SavedState;
+      validateAlarmEditor(DateTime.Now);
     };
-    // Snapshots the current selections and returns an Action that later writes them back into the
-    // rows, useAlarmScheduler and each slot's Blink. Weekday boxes are cleared before the checked
-    // ones are set again.
+    // Snapshots the current selections and returns an Action that later applies them through
+    // restoreAlarmDraft as it stands then, which is the rebuilt editor's.
     captureAlarmDraft = delegate {
-      bool draftScheduled = scheduled.IsChecked == true;
-      var draftRows = new int[rows.Length, 7];
-      var draftWeekdays = new bool[rows.Length, 7];
+      var draft = new AlarmEditorDraft { Scheduled = scheduled.IsChecked == true, Rows = new int[rows.Length][], Sounds = new string[rows.Length], SavedState = scope.savedEditorState };
       for (int index = 0; index < rows.Length; index++) {
-        draftRows[index, 0] = rows[index].Hour.SelectedIndex;
-        draftRows[index, 1] = rows[index].Minute.SelectedIndex;
-        draftRows[index, 2] = rows[index].Repeat.SelectedIndex;
-        draftRows[index, 3] = rows[index].Duration.SelectedIndex;
-        draftRows[index, 4] = rows[index].Blink.SelectedIndex;
-        draftRows[index, 5] = rows[index].Sound.SelectedIndex;
-        // Column 6 holds the duration in seconds, looked up from the selected index.
-        draftRows[index, 6] = AlarmDurations[rows[index].Duration.SelectedIndex];
-        for (int weekday = 0; weekday < rows[index].Weekdays.Length; weekday++) draftWeekdays[index, weekday] = rows[index].Weekdays[weekday].IsChecked == true;
+        draft.Rows[index] = new[] { rows[index].Hour.SelectedIndex, rows[index].Minute.SelectedIndex, rows[index].Repeat.SelectedIndex,
+          rows[index].Duration.SelectedIndex, rows[index].Blink.SelectedIndex, GetAlarmWeekdays(rows[index]) };
+        draft.Sounds[index] = rows[index].Sound.SelectedIndex > 0 ? (string)rows[index].Sound.SelectedItem : "";
       }
-      return delegate {
-        useAlarmScheduler = draftScheduled;
-        for (int index = 0; index < rows.Length; index++) {
-          alarms[index].Blink = draftRows[index, 4];
-          rows[index].Hour.SelectedIndex = draftRows[index, 0];
-          rows[index].Minute.SelectedIndex = draftRows[index, 1];
-          rows[index].Repeat.SelectedIndex = draftRows[index, 2];
-          rows[index].Duration.SelectedIndex = draftRows[index, 3];
-          rows[index].Blink.SelectedIndex = draftRows[index, 4];
-          rows[index].Sound.SelectedIndex = draftRows[index, 5];
-          foreach (CheckBox weekday in rows[index].Weekdays) weekday.IsChecked = false;
-          for (int weekday = 0; weekday < rows[index].Weekdays.Length; weekday++)
-            if (draftWeekdays[index, weekday]) rows[index].Weekdays[weekday].IsChecked = true;
-        }
-      };
+      return delegate { restoreAlarmDraft(draft); };
     };
-    // Closing goes through an Action stored in the application resources under AlarmEditorClose,
-    // called only when that entry is non-null.
-    closeAlarmEditor = delegate { 
-      if ((Action)Application.Current.Resources["AlarmEditorClose"] != null) ((Action)Application.Current.Resources["AlarmEditorClose"]).Invoke();
+    // Closing stops this editor's validation timer and any preview, and forgets its draft.
+    closeAlarmEditor = delegate {
+      warningTimer.Stop();
+      StopAlarmPreview();
+      captureAlarmDraft = null;
     };
   }
 
@@ -430,9 +251,8 @@ internal sealed partial class DesktopClock : Window {
       row.Weekdays[weekday] = check;
       weekdays.Children.Add(check);
     }
-    // Hidden keeps the weekday row's space in the layout, so the group does not change height when
-    // the repeat mode changes.
-    Action updateWeekdaysVisibility = () => weekdays.Visibility = row.Repeat.SelectedIndex == 2 ? Visibility.Visible : Visibility.Hidden;
+    // The weekday row shows for Daily only.
+    Action updateWeekdaysVisibility = () => weekdays.Visibility = row.Repeat.SelectedIndex == 1 ? Visibility.Visible : Visibility.Collapsed;
     row.Repeat.SelectionChanged += delegate { updateWeekdaysVisibility(); };
     updateWeekdaysVisibility();
     panel.Children.Add(weekdays);
@@ -441,9 +261,8 @@ internal sealed partial class DesktopClock : Window {
     var label = new Label { Content = L("アラーム音", "Alarm sound"), Target = row.Sound, Padding = new Thickness(0, 0, 5, 0), VerticalAlignment = VerticalAlignment.Center };
     DockPanel.SetDock(label, Dock.Top);
     Button preview = new Button { Content = L("試聴", "Preview"), MinWidth = 64, MinHeight = 28, Padding = new Thickness(6, 3, 6, 3), Margin = new Thickness(8, 0, 0, 0) };
-    // Preview plays every file in the sounds folder with the slot's saved duration, not the row's
-    // current selection.
-    preview.Click += delegate { ShowAlarm(Array.ConvertAll(GetAlarmSoundFiles(), file => (object)file), alarms[slot].Duration, slot); };
+    // Preview plays the row's selected sound; pressing again stops it.
+    preview.Click += delegate { ToggleAlarmPreview(preview, row.Sound); };
     DockPanel.SetDock(preview, Dock.Right);
     sound.Children.Add(label);
     sound.Children.Add(preview);

@@ -48,15 +48,16 @@ internal sealed partial class DesktopClock : Window {
         Button stop=new Button {Content=alarmStop.Content,IsDefault=true,MinWidth=140,Margin=new Thickness(14),Padding=new Thickness(10,6,10,6)};
         Window notification=new Window {Title=L("DesktopClock アラーム","DesktopClock alarm"),Content=stop,WindowStartupLocation=WindowStartupLocation.CenterScreen,SizeToContent=SizeToContent.WidthAndHeight,Topmost=true,ResizeMode=ResizeMode.NoResize};
         DispatcherTimer playbackTimer=new DispatcherTimer {Interval=TimeSpan.FromMilliseconds(150)};
-        stop.Click+=delegate{playbackTimer.Stop();notification.Close();};
-        notification.PreviewKeyDown+=delegate(object sender,KeyEventArgs e){if(e.Key==Key.Escape){playbackTimer.Stop();notification.Close();}};
-        // Polling every 150 ms closes the notification as soon as the ringing alarm has ended,
-        // whether its duration ran out or it was stopped.
-        playbackTimer.Tick+=delegate{if(ringingAlarm==null)notification.Close();};
-        notification.Loaded+=delegate{playbackTimer.Start();};
+        AlarmNotificationScope scope=new AlarmNotificationScope {notification=notification,playbackTimer=playbackTimer,clock=this};
+        stop.Click+=scope.CloseClicked;
+        notification.PreviewKeyDown+=scope.NotificationKeyDown;
+        // Every 150 ms the tick plays and blinks the alarm, and closes the notification as soon
+        // as nothing rings or waits, whether the duration ran out or it was stopped.
+        playbackTimer.Tick+=scope.PlaybackTick;
+        notification.Loaded+=scope.NotificationLoaded;
         // Any way of closing the window, whether the button, Escape or the title bar, clears the
         // queue and silences the sound.
-        notification.Closed+=delegate{playbackTimer.Stop();StopAlarms();};
+        notification.Closed+=scope.NotificationClosed;
         app.Run(notification);
     }
     void ProcessScheduledAlarms(DateTime now){
@@ -145,10 +146,11 @@ internal sealed partial class DesktopClock : Window {
         if(index<0){PopulateAlarmSoundChoices(soundPicker,(string)soundPicker.SelectedItem);index=FindAlarmSound(files,(string)soundPicker.SelectedItem);if(index<0)return;}
         Uri uri;if(!Uri.TryCreate(files[index],UriKind.Absolute,out uri)||!uri.IsFile)return;
         MediaPlayer player=new MediaPlayer();alarmPreviewPlayer=player;alarmPreviewButton=button;button.Content=L("停止","Stop");
-        player.MediaOpened+=(s,e)=>player.Play();
-        player.MediaFailed+=(s,e)=>StopAlarmPreview();
-        // Rewinding on MediaEnded makes a file preview loop until it is stopped.
-        player.MediaEnded+=(s,e)=>{player.Position=TimeSpan.Zero;player.Play();};
+        PreviewPlayerScope scope=new PreviewPlayerScope {player=player,clock=this};
+        player.MediaOpened+=scope.MediaOpened;
+        player.MediaFailed+=scope.MediaFailed;
+        // A file preview plays once, then the button returns to Preview.
+        player.MediaEnded+=scope.MediaEnded;
         player.Open(uri);
     }
     void StopAlarmPreview(){
@@ -194,8 +196,9 @@ internal sealed partial class DesktopClock : Window {
     }
     /// <summary>
     /// Skips entries that are not existing absolute file paths and opens the first usable one.
-    /// Failure or end of playback recurses with the same queue, so each file plays at most once.
-    /// The loop also stops once ringingAlarm has been cleared.
+    /// A failure or a file without audio recurses with the same queue, so each file is tried at
+    /// most once; the end of playback loops the file. The loop also stops once ringingAlarm has
+    /// been cleared.
     /// </summary>
     void PlayNextAlarmFile(Queue<string> candidates){
         CloseAlarmPlayer();
@@ -203,9 +206,10 @@ internal sealed partial class DesktopClock : Window {
             string sound=candidates.Dequeue();Uri uri;
             if(!Uri.TryCreate(sound,UriKind.Absolute,out uri)||!uri.IsFile||!File.Exists(sound))continue;
             MediaPlayer current=new MediaPlayer();alarmPlayer=current;
-            current.MediaOpened+=(s,e)=>current.Play();
-            current.MediaFailed+=(s,e)=>PlayNextAlarmFile(candidates);
-            current.MediaEnded+=(s,e)=>PlayNextAlarmFile(candidates);
+            AlarmPlayerScope scope=new AlarmPlayerScope {queueScope=new AlarmQueueScope {clock=this,candidates=candidates},player=current};
+            current.MediaOpened+=scope.MediaOpened;
+            current.MediaFailed+=scope.MediaFailed;
+            current.MediaEnded+=scope.MediaEnded;
             current.Open(uri);return;
         }
     }
