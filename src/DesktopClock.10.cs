@@ -105,6 +105,24 @@ sealed partial class DesktopClock : System.Windows.Window {
     }
 
     /// <summary>
+    /// The timer's tick. The first call, on Loaded, counts the current minute as handled, so an
+    /// alarm of that minute does not ring at startup, and starts the timer. Every call redraws the
+    /// time, lets the automatic settings theme follow the hour, checks the alarms and plays them.
+    /// </summary>
+    void Update(bool starting) {
+        DateTime now = DateTime.Now;
+        if (starting) {
+            lastAlarmMinute = AlarmMinute(now);
+            timer.Start();
+        }
+        UpdateClock(now);
+        RefreshAutomaticTheme(now);
+        if (useAlarmScheduler) ProcessScheduledAlarms(now);
+        else if (CheckAlarmSchedule(now)) WriteStoredSettings(AlarmSettingsValue, SerializeAlarms(alarms));
+        UpdateAlarmPlayback();
+    }
+
+    /// <summary>
     /// Each text is compared before it is assigned, so a tick that changes nothing writes no
     /// properties. Period, world clock and date are refreshed on every call; digits and hands only
     /// when the formatted time differs from lastTime.

@@ -44,6 +44,11 @@ internal sealed partial class DesktopClock : Window
     /// </summary>
     private void OnRingAlarmMouseDown(object sender, System.Windows.Input.MouseButtonEventArgs e) { if (ringingAlarm == null) return; e.Handled = true; StopAlarms(); }
     private bool CanHideForActivation() { return !layout.IsMouseCaptured && !windowSurface.IsMouseCaptured; }
+    /// <summary>
+    /// WPF raises mouse moves when the layout changes under a still pointer, for example when the
+    /// controls hide, so only a real move from a known position reveals them.
+    /// </summary>
+    private static bool ShouldRevealChromeFromPointerMove(System.Windows.Point? previous, System.Windows.Point current) { return previous.HasValue && previous.Value != current; }
     private void OnStopAlarmPreviewFinished(object sender, EventArgs e) { StopAlarmPreview(); }
     private void OnSaveSettingsRequested(object sender, System.ComponentModel.CancelEventArgs e) { SaveSettings(); }
     private void OnClosed(object sender, EventArgs e) { timer.Stop(); hideTimer.Stop(); StopAlarmPreview(); StopAlarms(); ClearWorldClock(); }

@@ -70,7 +70,7 @@ internal sealed partial class DesktopClock : Window {
 
 	private static LanguageCatalog FindLanguage(global::System.Globalization.CultureInfo culture) {
 		while (!culture.Equals(global::System.Globalization.CultureInfo.InvariantCulture)) {
-			LanguageCatalog catalog = availableLanguages.Find(item => item.Culture.Name.Equals(culture.Name, StringComparison.OrdinalIgnoreCase));
+			LanguageCatalog catalog = availableLanguages.Find(item => item.Code.Equals(culture.Name, StringComparison.OrdinalIgnoreCase));
 			if (catalog != null) return catalog;
 			culture = culture.Parent;
 		}
@@ -369,33 +369,32 @@ internal sealed partial class DesktopClock : Window {
 		Action startHideCountdown = () => {
 			hideTimer.Stop();
 			if (ringingAlarm != null || canHideChrome == null || !canHideChrome()) return;
-			hideTimer.Interval = TimeSpan.FromMilliseconds(chromeAutoHideEnabled ? Int32.TryParse(ReadStoredSettings(SettingsChromeHideDelaySettingsValue), out int delay) ? Math.Max(1000, delay) : 5000 : ChromeHideResumeMilliseconds);
 			hideTimer.Start();
 		};
-		Action showChrome = () => {
-			if (absoluteFullscreen) {
-				ShowFullscreenChrome();
-				startHideCountdown();
-			} else if (suppressedFullscreenUntilRestore) {
-				top.Visibility = Visibility.Visible;
-				startHideCountdown();
-			} else {
-				top.Visibility = Visibility.Visible;
-				SetFullscreenChromeVisible(true);
-				startHideCountdown();
-			}
+		Action hideChrome = () => {
+			hideTimer.Stop();
+			top.Visibility = Visibility.Collapsed;
+			menu.Visibility = Visibility.Collapsed;
+			brandChromeHidden = true;
+			ApplyBrandVisibility();
 		};
-		PreviewKeyDown += (sender, e) => { if (e.Key == Key.Escape && ringingAlarm != null) { e.Handled = true; StopAlarms(); } else { if (e.Key == Key.F11) ToggleFullscreenChrome(); else showChrome(); } };
-		MouseEnter += (sender, e) => { if (settingsViewDepth == 0) showChrome(); };
+		Action showChrome = () => {
+			top.Visibility = Visibility.Visible;
+			menu.Visibility = Visibility.Visible;
+			if (brandChromeHidden) {
+				brandChromeHidden = false;
+				ApplyBrandVisibility();
+			}
+			startHideCountdown();
+		};
+		PreviewKeyDown += (sender, e) => { if (e.Key == Key.Escape && ringingAlarm != null) { e.Handled = true; StopAlarms(); } else if (e.Key == Key.Escape && wallpaperMode) { e.Handled = true; ExitWallpaper(); } else showChrome(); };
+		MouseEnter += (sender, e) => showChrome();
 		Point? lastPointerPosition = null;
 		PreviewMouseMove += (sender, e) => { Point position = e.GetPosition(this); if (ShouldRevealChromeFromPointerMove(lastPointerPosition, position)) showChrome(); lastPointerPosition = position; };
-		MouseLeave += (sender, e) => { lastPointerPosition = null; hideTimer.Stop(); };
+		MouseLeave += (sender, e) => { lastPointerPosition = null; startHideCountdown(); };
 		hideTimer.Tick += (sender, e) => {
-			if (chromeAutoHideEnabled) hideChrome();
-			else if (canHideChrome != null && canHideChrome()) {
-				hideChrome();
-				suppressedFullscreenUntilRestore = true;
-			} else
+			if (canHideChrome != null && canHideChrome()) hideChrome();
+			else
 				startHideCountdown();
 		};
 		SetDigital(digital);
@@ -404,11 +403,8 @@ internal sealed partial class DesktopClock : Window {
 		timer.Tick += delegate { Update(false); };
 		Loaded += delegate {
 			Update(true);
-			InitializeChromeHideIntervals();
 			top.Visibility = Visibility.Collapsed;
-			fullscreenPlacement = restorePosition ? FullscreenPlacementBeforeSettings() : FullscreenPlacement.Default;
-			ApplyChromeHideMode(ReadStoredSettings(SettingsChromeHideModeSettingsValue));
-			if (persistentSettings) ApplyStartup(ReadStoredSettings(StartupSettingValue));
+			if (restorePosition) { KeepWindowVisible(); ApplyRequestedFullscreen(); }
 			QueueWorldClockFit();
 		};
 		if (useSavedSettings) Closing += (sender, e) => SaveSettings();

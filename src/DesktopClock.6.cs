@@ -298,10 +298,10 @@ internal sealed partial class DesktopClock : Window {
         int[] plausibleTimeSizes = Array.FindAll(TimeSizes, size => size >= 24);
         profile.timeSize = plausibleTimeSizes[randomAppearance.Next(plausibleTimeSizes.Length)];
         // Date sizes are capped against the time size actually shown. In compact mode outside
-        // wallpaper mode the time is capped at 24. Candidates are then sizes up to 24 minus
-        // DateBelowTimeGap, but the cap never drops below 8.
+        // wallpaper mode the time is capped at 24. Candidates are then sizes from a quarter to a
+        // half of that visible size; with 80, sizes 20 through 40.
         int visibleTimeSize = compactMode && !wallpaperMode ? Math.Min(profile.timeSize, 24) : profile.timeSize;
-        int[] plausibleDateSizes = Array.FindAll(DateSizes, size => size <= Math.Max(8, visibleTimeSize - DateBelowTimeGap));
+        int[] plausibleDateSizes = Array.FindAll(DateSizes, size => size >= visibleTimeSize / 4.0 && size <= visibleTimeSize / 2.0);
         profile.dateSize = plausibleDateSizes[randomAppearance.Next(plausibleDateSizes.Length)];
         // Next(4) == 0 gives a one-in-four chance; Next(2) == 1 is even odds.
         profile.hideDate = randomAppearance.Next(4) == 0;
@@ -328,12 +328,12 @@ internal sealed partial class DesktopClock : Window {
             "Sitka Display", "Sylfaen", "Trebuchet MS", "Brush Script MT", "Lucida Handwriting", "Lucida Calligraphy",
             "Monotype Corsiva", "Edwardian Script ITC", "Freestyle Script", "French Script MT", "Kunstler Script",
             "Vivaldi", "Vladimir Script", "Bradley Hand ITC", "Script MT Bold" };
-        // Candidates are the listed fonts that FontNameMatches finds among installed families.
+        // Candidates are the installed families whose Source equals a listed name, ignoring case.
         // With none found the name is empty. The time font then copies the date font and its bold
         // and italic flags.
         System.Collections.Generic.List<string> availableFonts = new System.Collections.Generic.List<string>();
         foreach (System.Windows.Media.FontFamily font in System.Windows.Media.Fonts.SystemFontFamilies)
-            if (Array.Exists(basicFonts, name => FontNameMatches(font, name))) availableFonts.Add(font.Source);
+            if (Array.Exists(basicFonts, name => string.Equals(name, font.Source, StringComparison.OrdinalIgnoreCase))) availableFonts.Add(font.Source);
         profile.dateFontName = availableFonts.Count == 0 ? "" : availableFonts[randomAppearance.Next(availableFonts.Count)];
         profile.timeFontName = profile.dateFontName;
         profile.timeFontBold = profile.fontBold;

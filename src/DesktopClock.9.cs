@@ -450,6 +450,40 @@ internal sealed partial class DesktopClock : System.Windows.Window
     }
 
     /// <summary>
+    /// How far the image, scaled as BackgroundCrop scales it, reaches beyond the surface on each
+    /// axis, in surface pixels; zero while panning is not possible.
+    /// </summary>
+    Size PanTravelSize()
+    {
+        if (!CanPanBackground())
+        {
+            return new Size(0, 0);
+        }
+        Rect source = ((DrawingBrush)windowSurface.Background).Drawing.Bounds;
+        double scale = Math.Max(windowSurface.ActualWidth / source.Width, windowSurface.ActualHeight / source.Height);
+        return new Size(Math.Max(0, source.Width * scale - windowSurface.ActualWidth),
+            Math.Max(0, source.Height * scale - windowSurface.ActualHeight));
+    }
+
+    /// <summary>
+    /// The pan position (0 to 1) on one axis that makes the image follow the pointer pixel for
+    /// pixel, with the pointer held inside the surface. Dragging right moves the image right, so
+    /// the position falls. overflow keeps the part of the drag made past an image edge, so
+    /// turning back moves the image at once; the caller resets it for each drag.
+    /// </summary>
+    static double DragPanAxis(double current, double start, double travel, double surfaceSize, double origin, ref double overflow)
+    {
+        if (travel <= 0)
+        {
+            return origin;
+        }
+        double moved = Math.Max(0, Math.Min(surfaceSize, current)) - start;
+        double position = Math.Max(0, Math.Min(1, origin - (moved - overflow) / travel));
+        overflow = moved - (origin - position) * travel;
+        return position;
+    }
+
+    /// <summary>
     /// Switching the Viewbox to absolute units and the Stretch to Fill maps exactly the crop onto
     /// the surface, replacing the fit stretch that ApplyBackground set. The SizeAll cursor appears
     /// only while panning is possible.
