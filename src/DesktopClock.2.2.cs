@@ -20,16 +20,16 @@ internal sealed partial class DesktopClock : Window {
         Once
     }
 
-    private sealed partial class ag {
+    private sealed partial class FavoriteScope {
         // Favorite layout: fixed order, one compact chooser, one paired action.
-        public void oe() {
+        public void Refresh() {
             // SelectedIndex is -1 when nothing is selected, so it is clamped to 0 and restored
             // after the captions are rewritten.
             int e = Math.Max(0, picker.SelectedIndex);
             for (int @as = 0; @as < FavoriteCount; @as++) {
                 string by = L("お気に入り ", "Favorite ") + (@as + 1);
                 // When settings do not persist, every slot reads as empty.
-                string @do = ny.persistentSettings ? ReadFavorite(@as + 1) : null;
+                string @do = clock.persistentSettings ? ReadFavorite(@as + 1) : null;
                 string @if = ReadFavoriteName(@do);
                 // Captions come out as, for example, "Favorite 2 (empty)" or "Favorite 2 · name";
                 // an empty stored name adds nothing.
@@ -46,7 +46,7 @@ internal sealed partial class DesktopClock : Window {
             if (namedSlot != slot()) updateName();
             // Load is enabled only when settings persist and the selected slot holds a stored
             // favorite.
-            load.IsEnabled = ny.persistentSettings && ReadFavorite(slot()) != null;
+            load.IsEnabled = clock.persistentSettings && ReadFavorite(slot()) != null;
         }
     }
     private sealed class ah {

@@ -54,15 +54,12 @@ internal sealed partial class DesktopClock : Window {
             int selected = read();
             if (picker.SelectedIndex != selected) picker.SelectedIndex = selected;
         });
-        // Only pickers given a reselect callback track their drop-down. transientPickerOpen stays
-        // true while the list is open. Closing the list with keyboard focus still inside the
-        // picker queues a retry through QueueTransientPickerRetry.
+        // Only pickers given a reselect callback track their drop-down, so that choosing the same
+        // "Choose..." entry again re-opens its dialog.
         if (reselect != null) {
-            picker.DropDownOpened += delegate { transientPickerOpen = true; };
-            picker.DropDownClosed += delegate {
-                transientPickerOpen = false;
-                if (picker.IsKeyboardFocusWithin) QueueTransientPickerRetry();
-            };
+            ComboBoxScope pickerScope = new ComboBoxScope { picker = picker, clock = this, reselect = reselect };
+            picker.DropDownOpened += pickerScope.DropDownOpened;
+            picker.DropDownClosed += pickerScope.DropDownClosed;
         }
         picker.SelectionChanged += delegate {
             // Skips changes made by a refresh pass, and the index of -1 that a combo box reports
@@ -74,11 +71,8 @@ internal sealed partial class DesktopClock : Window {
             int previous = read();
             write(picker.SelectedIndex);
             if (picker.SelectedIndex == previous) return;
-            // After a real change every settings control is refreshed. The first argument is true
-            // only in world clock mode when the focused element is judged a settings picker. Any
-            // reselect callback is passed on.
-            RefreshSettingsControls(worldClockMode && IsSettingsPickerKeyboardResult(Keyboard.FocusedElement as DependencyObject),
-                reselect == null ? null : (Func<int, bool>)(selected => reselect(selected)));
+            // After a real change every settings control is refreshed.
+            RefreshSettingsControls();
         };
         return picker;
     }
@@ -122,6 +116,7 @@ internal sealed partial class DesktopClock : Window {
         // value alone. Example: range 0 to 40 with 56 stored shows 40 until the user moves the
         // slider. Properties are touched only when they differ. Any coercion event raised here is
         // ignored through refreshingSettings.
+        Func<double, double, bool> approximatelyEqual = (left, right) => Math.Abs(left - right) < 0.001;
         refreshSettingsControls.Add(delegate {
             int min = minimum(), max = maximum();
             int value = Math.Max(min, Math.Min(max, read()));
@@ -160,8 +155,8 @@ internal sealed partial class DesktopClock : Window {
 
     /// <summary>
     /// Lays out the slot picker and the name box in two columns, with save and load buttons below.
-    /// Both controls are also kept in favoritePicker and favoriteName. The slot delegate maps the
-    /// picker row to a favorite index through RealFavoriteIndex.
+    /// Both controls are also kept in favoritePicker and favoriteName. FavoriteScope holds them:
+    /// picker row 0 is favorite slot 1, and its Refresh fills the ten captions.
     /// </summary>
     void AddFavoriteControls(System.Windows.Controls.Panel panel) {
         SettingsHeading(panel, L("お気に入り", "Favorites"));
@@ -177,7 +172,7 @@ internal sealed partial class DesktopClock : Window {
             Content = favoriteSlotLabel, Target = picker, Padding = new Thickness(0, 0, 0, 3) };
         slotPanel.Children.Add(pickerLabel);
         slotPanel.Children.Add(picker);
-        Func<int> slot = delegate { return RealFavoriteIndex(picker.SelectedIndex); };
+        FavoriteScope favorites = new FavoriteScope { picker = picker, clock = this };
         System.Windows.Controls.TextBox name = favoriteName = new System.Windows.Controls.TextBox {
             MaxLength = 80, MinHeight = 30, VerticalContentAlignment = VerticalAlignment.Center,
             Padding = new Thickness(6, 0, 6, 0), Margin = new Thickness(0, 0, 0, 4) };
@@ -190,53 +185,19 @@ internal sealed partial class DesktopClock : Window {
             Content = favoriteNameLabel, Target = name, Padding = new Thickness(0, 0, 0, 3) };
         namePanel.Children.Add(nameLabel);
         namePanel.Children.Add(name);
-        // namedSlot remembers which slot last filled the name box. updateName overwrites the text
-        // only when the slot changes, so typed edits survive refreshes. Because it starts at 0,
-        // slot 0 leaves the box untouched on the first call. The text comes from the picker's
-        // tooltip when that is a string, otherwise from DefaultFavoriteName.
-        int namedSlot = 0;
-        Action updateName = delegate {
-            if (namedSlot == slot()) return;
-            namedSlot = slot();
-            name.Text = System.Windows.Controls.ToolTipService.GetToolTip(picker) as string ?? DefaultFavoriteName(namedSlot);
-        };
+        // namedSlot remembers which slot last filled the name box, so typed edits survive
+        // refreshes until another slot is chosen.
+        favorites.name = name;
+        favorites.slot = favorites.SelectedSlot;
+        favorites.updateName = favorites.UpdateName;
 
         System.Windows.Controls.WrapPanel buttons = new System.Windows.Controls.WrapPanel();
         panel.Children.Add(buttons);
-        // PushRandomUndo runs before saving, so the state just before the save can be undone. The
-        // typed name is saved with the slot.
-        SettingsButton(buttons, L("現在の設定をお気に入りに登録する", "Save current settings to favorite"), delegate {
-            PushRandomUndo();
-            SaveFavorite(slot(), name.Text, true);
-            RefreshSettingsControls();
-        });
-        // The favorite is read before the undo push. ApplyFavoriteColumns receives the text even
-        // when it is null, and settings are persisted only when something was stored.
-        System.Windows.Controls.Button load = SettingsButton(buttons, L("お気に入りの設定を読み込む", "Load favorite settings"), delegate {
-            string saved = ReadFavorite(slot());
-            PushRandomUndo();
-            ApplyFavoriteColumns(newFavoriteColumns ?? System.Windows.Visibility.Visible, saved);
-            if (saved != null) SaveSettings();
-            RefreshSettingsControls();
-        });
-        picker.SelectionChanged += delegate {
-            if (refreshingSettings || picker.SelectedIndex < 0) return;
-            int selected = picker.SelectedIndex;
-            // When NormalizeFavoritePickerIndex moves the selection, setting SelectedIndex raises
-            // SelectionChanged again. This pass then returns and the second pass does the update.
-            if (NormalizeFavoritePickerIndex(ref selected)) {
-                picker.SelectedIndex = selected;
-                return;
-            }
-            updateName();
-            // Load is enabled only outside world clock mode and when the slot has stored data or
-            // is extraFavoriteSlot. The refresh action below keeps the same rule.
-            load.IsEnabled = !worldClockMode && (ReadFavorite(slot()) != null || slot() == extraFavoriteSlot);
-        };
-        refreshSettingsControls.Add(delegate {
-            updateName();
-            load.IsEnabled = !worldClockMode && (ReadFavorite(slot()) != null || slot() == extraFavoriteSlot);
-        });
+        // The typed name is saved with the slot; an occupied slot is replaced only after a Yes.
+        SettingsButton(buttons, L("現在の設定をお気に入りに登録する", "Save current settings to favorite"), favorites.SaveFavorite);
+        favorites.load = SettingsButton(buttons, L("お気に入りの設定を読み込む", "Load favorite settings"), favorites.LoadFavorite);
+        picker.SelectionChanged += favorites.PickerChanged;
+        refreshSettingsControls.Add(favorites.Refresh);
     }
 
     /// <summary>

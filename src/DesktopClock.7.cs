@@ -40,8 +40,15 @@ internal sealed partial class DesktopClock : Window
         ComboBox picker = null;
         // The choice list is empty because PopulateWorldRegions fills Items itself; since category
         // headers are mixed into Items, item positions differ from region indexes, and each region
-        // item carries its WorldRegions index in Tag.
-        picker = SettingsChoice(worldControls, L("都市・地域", "City / region"), new string[0], () => worldRegionIndex, i => worldRegionIndex = i, null);
+        // item carries its WorldRegions index in Tag. Rows that are not enabled region items are
+        // ignored.
+        picker = SettingsChoice(worldControls, L("都市・地域", "City / region"), new string[0], () => SelectedWorldRegionRow(picker, worldRegionIndex), row =>
+        {
+            ComboBoxItem item = picker.Items[row] as ComboBoxItem;
+            if (item == null || !(item.Tag is int) || !item.IsEnabled) return;
+            worldRegionIndex = (int)item.Tag;
+            SyncWorldClockAppearance();
+        }, null);
         picker.Tag = "WorldRegionPicker";
         PopulateWorldRegions(picker);
         picker.MaxDropDownHeight = 330;

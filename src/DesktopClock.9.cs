@@ -269,7 +269,7 @@ internal sealed partial class DesktopClock : System.Windows.Window
             int dir = picker.SelectedIndex;
             int position = (int)slider.Value;
             preview.Background = MakeGradientBrush(start, end, dir, position);
-            label.Content = offsetLabel;
+            label.Content = offsetLabel + " (" + position.ToString(CultureInfo.CurrentCulture) + "%)";
         };
         slider.ValueChanged += (sender, e) => updatePreview();
         picker.SelectionChanged += (sender, e) => updatePreview();

@@ -299,13 +299,7 @@ sealed partial class DesktopClock : Window
 
     static readonly SettingsTheme[] SettingsThemeOrder;
     SettingsTheme automaticTheme;
-    SettingsTheme settingsTheme = new SettingsTheme("システム", "浅", "深", Color.FromRgb(245, 247, 249), Color.FromRgb(232, 238, 243),
-        Color.FromRgb(255, 255, 255), Color.FromRgb(226, 234, 242), Color.FromRgb(207, 217, 226),
-        Color.FromRgb(17, 24, 39), Color.FromRgb(18, 19, 20), Color.FromRgb(31, 41, 55),
-        Color.FromRgb(59, 130, 246), Color.FromRgb(96, 165, 250), Color.FromRgb(59, 130, 246),
-        Color.FromRgb(37, 99, 235), Color.FromRgb(29, 78, 216), Color.FromRgb(203, 213, 225),
-        Color.FromRgb(15, 23, 42), Color.FromRgb(103, 70, 16), Color.FromRgb(247, 208, 136),
-        Color.FromRgb(144, 87, 18), Color.FromRgb(247, 208, 136), Color.FromRgb(103, 70, 16));
+    SettingsTheme settingsTheme = SettingsTheme.Automatic;
     const string AutomaticValue = "自動";
     const string DefaultValue = "既定";
 

@@ -12,8 +12,9 @@ internal sealed partial class DesktopClock : Window {
         var text = dark ? Brushes.WhiteSmoke : SystemColors.WindowTextBrush;
         var hover = dark ? GrayBrush(0x40) : SystemColors.GradientInactiveCaptionBrush;
         var accent = dark ? Brushes.LightSkyBlue : SystemColors.HighlightBrush;
-        // The colour schemes use their own background/text pairs instead of the system or dark palette.
-        if (effectiveTheme >= SettingsTheme.Blush && effectiveTheme <= SettingsTheme.Grape) {
+        // The seven seasonal and time-of-day themes, Spring to Night in enum order, use their own
+        // background/text pairs instead of the system or dark palette.
+        if (effectiveTheme >= SettingsTheme.Spring && effectiveTheme <= SettingsTheme.Night) {
             string[][] palettes = {
                 new[]{"#FFF3F6","#FFFFFF","#D5A3B4","#482737","#F8DDE7","#A52D5D"},
                 new[]{"#D4E8D5","#E9F4E7","#7EAB83","#1D402A","#BDDABB","#2F7544"},
@@ -23,7 +24,7 @@ internal sealed partial class DesktopClock : Window {
                 new[]{"#FFE5C2","#FFF4E5","#CC9A60","#573316","#FAD3A0","#9B4B0E"},
                 new[]{"#251C38","#34274A","#6D5888","#F1E9FF","#483560","#C49AF1"}
             };
-            var selectedPalette = palettes[(int)effectiveTheme - (int)SettingsTheme.Blush];
+            var selectedPalette = palettes[(int)effectiveTheme - (int)SettingsTheme.Spring];
             panel = ThemeBrush(selectedPalette[0]);
             card = ThemeBrush(selectedPalette[1]);
             border = ThemeBrush(selectedPalette[2]);
