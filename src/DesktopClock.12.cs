@@ -2,6 +2,7 @@ using System;
 using System.Text;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Media;
 
 internal sealed partial class DesktopClock : Window
 {
@@ -212,5 +213,73 @@ internal sealed partial class DesktopClock : Window
         if (pendingAlarms.Count != 0 || alarmStop.Visibility != Visibility.Collapsed)
             throw new InvalidOperationException("Stopping alarms did not clear the queue.");
         LoadAlarms(null);
+    }
+
+    /// <summary>
+    /// The clock's tick and background drag, the alarm editor's Save state, rules and draft, and
+    /// the settings window's favorites, city picker, date display and seasonal palettes.
+    /// </summary>
+    private void CheckWindowAlarmEditorAndSettings()
+    {
+        DateTime startMinute = AlarmMinute(DateTime.Now);
+        Update(true);
+        bool ticking = timer.IsEnabled;
+        timer.Stop();
+        if (!ticking || lastAlarmMinute < startMinute)
+            throw new InvalidOperationException("The clock did not start ticking with its minute handled.");
+        // A drag of 200 pixels meets the edge after 100; turning back 50 pixels moves at once.
+        double overflow = 0;
+        if (DragPanAxis(600, 400, 200, 800, 0.5, ref overflow) != 0 ||
+            DragPanAxis(550, 400, 200, 800, 0.5, ref overflow) != 0.25 ||
+            DragPanAxis(900, 400, 0, 800, 0.5, ref overflow) != 0.5)
+            throw new InvalidOperationException("Dragging the background must follow the pointer.");
+
+        ContentControl host = new ContentControl();
+        BuildAlarmEditor(host);
+        StackPanel editor = (StackPanel)host.Content;
+        TextBlock warning = (TextBlock)editor.Children[1];
+        Button save = (Button)((Panel)editor.Children[2]).Children[1];
+        if (save.IsEnabled)
+            throw new InvalidOperationException("Save must stay dimmed until the alarms change.");
+        Action savedDraft = captureAlarmDraft();
+        int monday = 1 << (int)DayOfWeek.Monday, tuesday = 1 << (int)DayOfWeek.Tuesday;
+        Func<int[], int[], AlarmEditorDraft> draft = (first, second) => new AlarmEditorDraft
+        {
+            Rows = new[] { first, second, new[] { 7, 30, 0, 0, 0, AllAlarmWeekdays } },
+            Sounds = new[] { "", "", "" }
+        };
+        restoreAlarmDraft(draft(new[] { 7, 30, 1, 0, 0, 0 }, new[] { 7, 30, 0, 0, 0, monday }));
+        if (save.IsEnabled || warning.Visibility != Visibility.Visible)
+            throw new InvalidOperationException("A daily alarm needs a weekday.");
+        restoreAlarmDraft(draft(new[] { 7, 30, 1, 0, 0, monday }, new[] { 7, 30, 1, 0, 0, tuesday }));
+        if (!save.IsEnabled || warning.Visibility == Visibility.Visible)
+            throw new InvalidOperationException("Daily alarms on other weekdays must not clash.");
+        restoreAlarmDraft(draft(new[] { 0, 0, 2, 0, 0, monday }, new[] { 7, 30, 0, 0, 0, monday }));
+        if (save.IsEnabled || warning.Visibility != Visibility.Visible)
+            throw new InvalidOperationException("A one-time alarm must be later today.");
+        savedDraft();
+        if (save.IsEnabled)
+            throw new InvalidOperationException("The alarm draft did not restore the saved state.");
+        closeAlarmEditor();
+
+        DesktopClock settingsClock = new DesktopClock(false);
+        TabControl tabs = settingsClock.BuildSettingsTabs();
+        if (settingsClock.favoritePicker.Items.Count != FavoriteCount || settingsClock.favoritePicker.SelectedIndex != 0)
+            throw new InvalidOperationException("The favorites list must show its ten slots.");
+        Panel modeContent = (Panel)((ScrollViewer)((TabItem)tabs.Items[0]).Content).Content;
+        ComboBox cities = (ComboBox)((Grid)((Border)((Panel)((Panel)modeContent.Children[4])
+            .Children[1]).Children[0]).Child).Children[1];
+        // Category headers sit among the rows, so the last row is not the last region index.
+        cities.SelectedIndex = cities.Items.Count - 1;
+        if (settingsClock.worldRegionIndex != (int)((ComboBoxItem)cities.SelectedItem).Tag)
+            throw new InvalidOperationException("The city picker must choose the region of its row.");
+        Panel datePanel = (Panel)((Panel)((ScrollViewer)((TabItem)tabs.Items[1]).Content).Content).Children[3];
+        ((ComboBox)((Grid)((Border)datePanel.Children[0]).Child).Children[1]).SelectedIndex = 2;
+        if (!settingsClock.appearances[0].hideDate || datePanel.Children[1].Visibility != Visibility.Collapsed)
+            throw new InvalidOperationException("Hiding the date must reach the analog profile and its settings.");
+        Window themed = new Window();
+        settingsClock.ApplySettingsThemePalette(themed, SettingsTheme.Spring);
+        if (((SolidColorBrush)themed.Resources[SettingsPanelBrushKey]).Color != (Color)ColorConverter.ConvertFromString("#FFF3F6"))
+            throw new InvalidOperationException("Spring must use its own palette.");
     }
 }

@@ -24,6 +24,7 @@ internal sealed partial class DesktopClock
     {
         // Alarm scheduling is checked first, before any settings are changed here.
         CheckAlarmScheduling();
+        CheckWindowAlarmEditorAndSettings();
         SetDigital(true);
         dateSize = 40;
         timeSize = 160;
