@@ -133,7 +133,8 @@ internal sealed partial class DesktopClock : Window {
       save.IsEnabled = messages.Count == 0 && editorState() != scope.savedEditorState;
     };
     scope.validate = validateAlarmEditor;
-    // Every control change re-enables Save, restores its caption and revalidates.
+    // Every control change restores the Save caption and revalidates, which enables Save only
+    // for valid, unsaved changes.
     resetAlarmSaveState = delegate {
       save.IsEnabled = true;
       save.Content = L("保存", "Save");

@@ -1,3 +1,4 @@
+using System;
 using System.Linq;
 using System.Windows;
 using Microsoft.Win32;
@@ -252,8 +253,8 @@ namespace DesktopClock
 
 
         /// <summary>
-        /// Registers under the current user's Run key, named after the assembly, with the assembly
-        /// path as the command. Any failure, including a missing key, ends in the message box
+        /// Registers under the current user's Run key, named after the assembly, with the
+        /// executable's path as the command (the assembly itself is a .dll on .NET). Any failure, including a missing key, ends in the message box
         /// rather than an exception.
         /// </summary>
         void InstallAutostart()
@@ -262,7 +263,7 @@ namespace DesktopClock
             {
                 Assembly curAssembly = Assembly.GetExecutingAssembly();
                 RegistryKey key = Registry.CurrentUser.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Run", true);
-                key.SetValue(curAssembly.GetName().Name, curAssembly.Location);
+                key.SetValue(curAssembly.GetName().Name, Environment.ProcessPath!);
 
             }
             catch
