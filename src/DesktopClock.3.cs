@@ -4,8 +4,8 @@
  * revalidates them on every change and once a second. Its Save button runs
  * AlarmEditorScope.SaveAlarms, which stores the alarms and updates the Task Scheduler task. It
  * also assigns closures over the editor's controls to the delegate fields, which stay null until
- * it has run. LoadAlarms parses the stored string, and
- * NextAlarmTime turns minutes-of-day plus a DayOfWeek bitmask into the next ring time.
+ * it has run. LoadAlarms parses the stored string, and NextAlarmTime turns minutes-of-day plus a
+ * DayOfWeek bitmask into the next ring time.
  */
 using System;
 using System.Collections.Generic;

@@ -4,8 +4,8 @@
  * that reads the current clock state and a setter that writes it back; the Mode and appearance
  * tabs use the handlers of SettingsScope and AppearanceScope. Controls whose state can change from
  * elsewhere register a lambda in refreshSettingsControls, and RefreshSettingsControls replays them
- * all to bring the UI back in line. BuildSettingsTabs must run before the theme methods matter, since
- * RefreshAutomaticTheme only repaints an open settingsWindow.
+ * all to bring the UI back in line. BuildSettingsTabs must run before the theme methods matter,
+ * since RefreshAutomaticTheme only repaints an open settingsWindow.
  */
 using System;
 using System.Reflection;
