@@ -79,31 +79,31 @@ internal sealed partial class DesktopClock : Window {
         /// </summary>
         public bool oi(WorldRegion item) { return item.Zone.HasSameRules(zone); }
     }
-    private sealed class ak {
+    private sealed class WorldRegionScope {
         public CheckBox enabled;
         public StackPanel regionControls;
         public ComboBox region;
-        public DesktopClock oj;
-        public ak() {
+        public DesktopClock clock;
+        public WorldRegionScope() {
         }
         /// <summary>
         /// The world clock toggle is enabled only outside compact mode and only when at least one
         /// region exists.
         /// </summary>
-        public void ok() { enabled.IsEnabled = !oj.compactMode && WorldRegions.Count > 0; }
-        public int ol() { return SelectedWorldRegionRow(region, oj.worldRegionIndex); }
-        public void om(int choice) {
+        public void ok() { enabled.IsEnabled = !clock.compactMode && WorldRegions.Count > 0; }
+        public int GetRegionRow() { return SelectedWorldRegionRow(region, clock.worldRegionIndex); }
+        public void SetRegionRow(int choice) {
             ComboBoxItem item = region.Items[choice] as ComboBoxItem;
             // Rows that are not ComboBoxItem, have no int Tag or are disabled are ignored; the
             // Tag, not the row position, is the index into WorldRegions.
             if (item == null || !(item.Tag is int) || !item.IsEnabled) return;
-            oj.worldRegionIndex = (int)item.Tag;
-            oj.SyncWorldClockAppearance();
+            clock.worldRegionIndex = (int)item.Tag;
+            clock.SyncWorldClockAppearance();
         }
         public void oo() {
-            regionControls.Visibility = oj.worldClockMode ? Visibility.Visible : Visibility.Collapsed;
+            regionControls.Visibility = clock.worldClockMode ? Visibility.Visible : Visibility.Collapsed;
             // An index past the end of WorldRegions yields an empty tooltip instead of throwing.
-            region.ToolTip = oj.worldRegionIndex < WorldRegions.Count ? WorldRegionChoice(WorldRegions[oj.worldRegionIndex]) : "";
+            region.ToolTip = clock.worldRegionIndex < WorldRegions.Count ? WorldRegionChoice(WorldRegions[clock.worldRegionIndex]) : "";
         }
     }
     private sealed class al {

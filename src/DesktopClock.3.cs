@@ -136,7 +136,6 @@ internal sealed partial class DesktopClock : Window {
     // Every control change restores the Save caption and revalidates, which enables Save only
     // for valid, unsaved changes.
     resetAlarmSaveState = delegate {
-      save.IsEnabled = true;
       save.Content = L("保存", "Save");
       validateAlarmEditor(DateTime.Now);
     };

@@ -37,18 +37,11 @@ internal sealed partial class DesktopClock : Window
         refreshSettingsControls.Add(() => enabled.IsEnabled = !compactMode && !worldRenderer && WorldRegions.Count > 0);
         var worldControls = new StackPanel();
         world.Children.Add(worldControls);
-        ComboBox picker = null;
+        WorldRegionScope regionScope = new WorldRegionScope { clock = this };
         // The choice list is empty because PopulateWorldRegions fills Items itself; since category
         // headers are mixed into Items, item positions differ from region indexes, and each region
-        // item carries its WorldRegions index in Tag. Rows that are not enabled region items are
-        // ignored.
-        picker = SettingsChoice(worldControls, L("都市・地域", "City / region"), new string[0], () => SelectedWorldRegionRow(picker, worldRegionIndex), row =>
-        {
-            ComboBoxItem item = picker.Items[row] as ComboBoxItem;
-            if (item == null || !(item.Tag is int) || !item.IsEnabled) return;
-            worldRegionIndex = (int)item.Tag;
-            SyncWorldClockAppearance();
-        }, null);
+        // item carries its WorldRegions index in Tag; the scope reads and writes rows through it.
+        ComboBox picker = regionScope.region = SettingsChoice(worldControls, L("都市・地域", "City / region"), new string[0], regionScope.GetRegionRow, regionScope.SetRegionRow, null);
         picker.Tag = "WorldRegionPicker";
         PopulateWorldRegions(picker);
         picker.MaxDropDownHeight = 330;
