@@ -263,17 +263,16 @@ internal sealed partial class DesktopClock : Window {
 		LocationChanged += (sender, e) => QueueWorldClockFit();
 		LayoutUpdated += (sender, e) => PositionFullscreenWorldDifference();
 		Point dragOrigin = new Point();
-		Point windowOrigin = new Point();
 		layout.PreviewMouseLeftButtonDown += (sender, e) => {
+			if (wallpaperMode) return;
 			dragOrigin = Mouse.GetPosition(this);
-			windowOrigin = new Point(Left, Top);
 			layout.CaptureMouse();
 		};
 		layout.MouseMove += (sender, e) => {
 			if (!layout.IsMouseCaptured) return;
 			Point current = Mouse.GetPosition(this);
-			Left = windowOrigin.X + current.X - dragOrigin.X;
-			Top = windowOrigin.Y + current.Y - dragOrigin.Y;
+			Left += current.X - dragOrigin.X;
+			Top += current.Y - dragOrigin.Y;
 		};
 		layout.PreviewMouseLeftButtonUp += (sender, e) => { if (layout.IsMouseCaptured) layout.ReleaseMouseCapture(); QueueWorldClockFit(); };
 

@@ -161,8 +161,9 @@ internal sealed partial class DesktopClock : Window {
     // (AlarmEditorScope.SaveAlarms).
     save.Click += scope.SaveAlarms;
     // Runs when a Once alarm has fired, and only when the slot index is in range and the row still
-    // shows Once. The caller has already stored the slot's disabled copy; this sets the row to
-    // Disabled, which through SelectionChanged also revalidates.
+    // shows Once. The caller has already replaced the slot with its disabled copy in memory and
+    // stores it after this returns; this sets the row to Disabled, which through SelectionChanged
+    // also revalidates.
     oneTimeAlarmConsumed = remembered => {
       if (remembered < 0 || remembered >= rows.Length || rows[remembered].Repeat.SelectedIndex != 2) return;
       rows[remembered].Repeat.SelectedIndex = 0;

@@ -41,7 +41,7 @@ internal sealed partial class DesktopClock
 
             dynamic task = service.NewTask(0);
             task.RegistrationInfo.Description = "Plays DesktopClock alarms for the signed-in user.";
-            task.RegistrationInfo.UserId = userSid;
+            task.Principal.UserId = userSid;
             task.Principal.LogonType = 3;
             task.Principal.RunLevel = 0;
             task.Settings.DisallowStartIfOnBatteries = false;

@@ -56,8 +56,10 @@ internal sealed partial class DesktopClock : Window {
         playbackTimer.Tick+=scope.PlaybackTick;
         notification.Loaded+=scope.NotificationLoaded;
         // Any way of closing the window, whether the button, Escape or the title bar, clears the
-        // queue and silences the sound.
+        // queue, silences the sound and ends the application, which would otherwise wait for the
+        // hidden clock window.
         notification.Closed+=scope.NotificationClosed;
+        notification.Closed+=delegate{app.Shutdown();};
         app.Run(notification);
     }
     void ProcessScheduledAlarms(DateTime now){
