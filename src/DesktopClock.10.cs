@@ -117,6 +117,15 @@ sealed partial class DesktopClock : System.Windows.Window {
         }
         UpdateClock(now);
         RefreshAutomaticTheme(now);
+        CheckAndPlayAlarms(now);
+    }
+
+    /// <summary>
+    /// The scheduler path handles alarms through ProcessScheduledAlarms. Otherwise
+    /// CheckAlarmSchedule runs, and when it returns true the alarms are written again, without the
+    /// scheduler prefix. Playback then takes up any alarm that became due.
+    /// </summary>
+    void CheckAndPlayAlarms(DateTime now) {
         if (useAlarmScheduler) ProcessScheduledAlarms(now);
         else if (CheckAlarmSchedule(now)) WriteStoredSettings(AlarmSettingsValue, SerializeAlarms(alarms));
         UpdateAlarmPlayback();

@@ -144,18 +144,7 @@ internal sealed partial class DesktopClock : Window
                 {
                     clock.lastAlarmMinute = DateTime.MinValue;
                 }
-                if (clock.useAlarmScheduler)
-                {
-                    // The scheduler path handles alarms through ProcessScheduledAlarms. Otherwise
-                    // CheckAlarmSchedule runs, and when it returns true the alarms are written
-                    // again, without the scheduler prefix.
-                    clock.ProcessScheduledAlarms(DateTime.Now);
-                }
-                else if (clock.CheckAlarmSchedule(DateTime.Now))
-                {
-                    WriteStoredSettings(AlarmSettingsValue, SerializeAlarms(clock.alarms));
-                }
-                clock.UpdateAlarmPlayback();
+                clock.CheckAndPlayAlarms(DateTime.Now);
             }
             finally
             {
