@@ -254,8 +254,8 @@ namespace DesktopClock
 
         /// <summary>
         /// Registers under the current user's Run key, named after the assembly, with the
-        /// executable's path as the command (the assembly itself is a .dll on .NET). Any failure, including a missing key, ends in the message box
-        /// rather than an exception.
+        /// executable's path as the command (the assembly itself is a .dll on .NET). Any failure,
+        /// including a missing key, ends in the message box rather than an exception.
         /// </summary>
         void InstallAutostart()
         {
