@@ -209,6 +209,12 @@ internal sealed partial class DesktopClock : Window
         DateTime saturday = noon.AddDays(2);
         if (CheckAlarmSchedule(saturday) || pendingAlarms.Count != 3)
             throw new InvalidOperationException("The recurring alarm fired on an unselected day.");
+        // The scheduler's notice starts the first queued alarm as it loads, before its timer ticks.
+        System.Windows.Threading.DispatcherTimer noticeTimer = new System.Windows.Threading.DispatcherTimer();
+        new AlarmNotificationScope { notification = new Window(), playbackTimer = noticeTimer, clock = this }.NotificationLoaded(null, null);
+        noticeTimer.Stop();
+        if (ringingAlarm == null || pendingAlarms.Count != 2)
+            throw new InvalidOperationException("The scheduled alarm notice must start the queued alarm.");
         StopAlarms();
         if (pendingAlarms.Count != 0 || alarmStop.Visibility != Visibility.Collapsed)
             throw new InvalidOperationException("Stopping alarms did not clear the queue.");

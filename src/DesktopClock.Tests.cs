@@ -76,10 +76,9 @@ internal sealed partial class DesktopClock
             // its existing path instead of making another copy.
             if(firstCopy==secondCopy||File.ReadAllText(firstCopy)!="first"||File.ReadAllText(secondCopy)!="second"||File.ReadAllText(imagePath)!="second"||CopyBackgroundImage(firstCopy,savedFolder)!=firstCopy)
                 throw new InvalidOperationException("Copying an image must preserve its original and existing copies.");
-            // The copies are deleted here so the finally block can remove the folders, since
-            // Directory.Delete without recursion needs them empty.
-            File.Delete(firstCopy);File.Delete(secondCopy);
-        } finally {File.Delete(imagePath);Directory.Delete(savedFolder);Directory.Delete(imageFolder);}
+            // The finally block removes the folder with everything in it, so copies left by a
+            // failed check go too.
+        } finally {Directory.Delete(imageFolder,true);}
         string supportedImages=Path.Combine(Path.GetTempPath(),Guid.NewGuid().ToString());
         Directory.CreateDirectory(supportedImages);
         try {
