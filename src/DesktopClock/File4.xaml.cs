@@ -72,6 +72,8 @@ namespace DesktopClock
                 hourPointer!.RenderTransform = hourTransform;
             }
             , Dispatcher);
+            // The dispatcher holds a running timer, and with it this window, until it stops.
+            Closed += (s, e) => { tmr.Stop(); };
         }
 
         private void OpenSettings()

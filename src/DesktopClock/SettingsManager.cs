@@ -255,19 +255,21 @@ namespace DesktopClock
         /// <summary>
         /// Registers under the current user's Run key, named after the assembly, with the
         /// executable's path as the command (the assembly itself is a .dll on .NET). Any failure,
-        /// including a missing key, ends in the message box rather than an exception.
+        /// including a missing key, ends in the message box rather than an exception, and leaves
+        /// autostart off so the setter stores it as off.
         /// </summary>
         void InstallAutostart()
         {
             try
             {
                 Assembly curAssembly = Assembly.GetExecutingAssembly();
-                RegistryKey key = Registry.CurrentUser.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Run", true);
+                using RegistryKey key = Registry.CurrentUser.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Run", true);
                 key.SetValue(curAssembly.GetName().Name, Environment.ProcessPath!);
 
             }
             catch
             {
+                _autostart = false;
                 MessageBox.Show("Couldn't install in registry!");
             }
         }
@@ -277,7 +279,7 @@ namespace DesktopClock
             try
             {
                 Assembly curAssembly = Assembly.GetExecutingAssembly();
-                RegistryKey key = Registry.CurrentUser.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Run", true);
+                using RegistryKey key = Registry.CurrentUser.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Run", true);
                 // DeleteValue throws when the entry does not exist, so this also shows the message
                 // if autostart was never installed.
                 key.DeleteValue(curAssembly.GetName().Name);
