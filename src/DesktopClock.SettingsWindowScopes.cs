@@ -25,22 +25,22 @@ internal sealed partial class DesktopClock : Window {
         public void Refresh() {
             // SelectedIndex is -1 when nothing is selected, so it is clamped to 0 and restored
             // after the captions are rewritten.
-            int e = Math.Max(0, picker.SelectedIndex);
-            for (int @as = 0; @as < FavoriteCount; @as++) {
-                string by = L("お気に入り ", "Favorite ") + (@as + 1);
+            int selected = Math.Max(0, picker.SelectedIndex);
+            for (int index = 0; index < FavoriteCount; index++) {
+                string caption = L("お気に入り ", "Favorite ") + (index + 1);
                 // When settings do not persist, every slot reads as empty.
-                string @do = clock.persistentSettings ? ReadFavorite(@as + 1) : null;
-                string @if = ReadFavoriteName(@do);
+                string saved = clock.persistentSettings ? ReadFavorite(index + 1) : null;
+                string savedName = ReadFavoriteName(saved);
                 // Captions come out as, for example, "Favorite 2 (empty)" or "Favorite 2 · name";
                 // an empty stored name adds nothing.
-                if (@do == null) by += L("（未登録）", " (empty)");
-                else if (@if.Length != 0) by += " · " + @if;
+                if (saved == null) caption += L("（未登録）", " (empty)");
+                else if (savedName.Length != 0) caption += " · " + savedName;
                 // Items are added only while the list is shorter than FavoriteCount and replaced
                 // only when their text differs, so unchanged captions leave the list untouched.
-                if (@as >= picker.Items.Count) picker.Items.Add(by);
-                else if (!Equals(picker.Items[@as], by)) picker.Items[@as] = by;
+                if (index >= picker.Items.Count) picker.Items.Add(caption);
+                else if (!Equals(picker.Items[index], caption)) picker.Items[index] = caption;
             }
-            picker.SelectedIndex = e;
+            picker.SelectedIndex = selected;
             // The name field is refreshed only when the selected slot differs from the one it last
             // showed.
             if (namedSlot != slot()) updateName();
@@ -49,35 +49,35 @@ internal sealed partial class DesktopClock : Window {
             load.IsEnabled = clock.persistentSettings && ReadFavorite(slot()) != null;
         }
     }
-    private sealed class ah {
+    private sealed class DateSizeRange {
         public int visibleTimeSize;
-        public ah() {
+        public DateSizeRange() {
         }
-        public bool of(int size) {
+        public bool Accepts(int size) {
             // Accepts sizes from a quarter to a half of visibleTimeSize, inclusive; with 80, sizes
             // 20 through 40 pass.
             return size >= visibleTimeSize / 4.0 && size <= visibleTimeSize / 2.0;
         }
     }
-    private sealed class ai {
-        public ah og;
+    private sealed class FontNameMatch {
+        public DateSizeRange sizeRange;
         public FontFamily font;
-        public ai() {
+        public FontNameMatch() {
         }
         /// <summary>
         /// Ordinal, case-insensitive comparison against the captured font's Source.
         /// </summary>
-        public bool oh(string name) { return string.Equals(name, font.Source, StringComparison.OrdinalIgnoreCase); }
+        public bool Matches(string name) { return string.Equals(name, font.Source, StringComparison.OrdinalIgnoreCase); }
     }
-    private sealed class aj {
+    private sealed class ZoneRulesMatch {
         public System.TimeZoneInfo zone;
-        public aj() {
+        public ZoneRulesMatch() {
         }
         /// <summary>
         /// Matches by identical time-zone rules rather than by Id, so zones with different Ids but
         /// the same rules both match.
         /// </summary>
-        public bool oi(WorldRegion item) { return item.Zone.HasSameRules(zone); }
+        public bool Matches(WorldRegion item) { return item.Zone.HasSameRules(zone); }
     }
     private sealed class WorldRegionScope {
         public CheckBox enabled;
@@ -90,7 +90,7 @@ internal sealed partial class DesktopClock : Window {
         /// The world clock toggle is enabled only outside compact mode and only when at least one
         /// region exists.
         /// </summary>
-        public void ok() { enabled.IsEnabled = !clock.compactMode && WorldRegions.Count > 0; }
+        public void UpdateEnabled() { enabled.IsEnabled = !clock.compactMode && WorldRegions.Count > 0; }
         public int GetRegionRow() { return SelectedWorldRegionRow(region, clock.worldRegionIndex); }
         public void SetRegionRow(int choice) {
             ComboBoxItem item = region.Items[choice] as ComboBoxItem;
@@ -100,60 +100,60 @@ internal sealed partial class DesktopClock : Window {
             clock.worldRegionIndex = (int)item.Tag;
             clock.SyncWorldClockAppearance();
         }
-        public void oo() {
+        public void UpdateRegionControls() {
             regionControls.Visibility = clock.worldClockMode ? Visibility.Visible : Visibility.Collapsed;
             // An index past the end of WorldRegions yields an empty tooltip instead of throwing.
             region.ToolTip = clock.worldRegionIndex < WorldRegions.Count ? WorldRegionChoice(WorldRegions[clock.worldRegionIndex]) : "";
         }
     }
-    private sealed class al {
+    private sealed class ClickActionScope {
         public Action action;
-        public al() {
+        public ClickActionScope() {
         }
-        public void op(object sender, RoutedEventArgs e) {
+        public void Clicked(object sender, RoutedEventArgs e) {
             action();
         }
     }
-    private sealed class am {
+    private sealed class ManualTopScrollScope {
         public int request;
         public Expander expander;
         public ScrollViewer scroll;
-        public DesktopClock oq;
-        public am() {
+        public DesktopClock clock;
+        public ManualTopScrollScope() {
         }
-        public void os() {
+        public void ScrollToTop() {
             // Scrolls only if no newer help request has replaced this one, this expander is still
             // the manual one and open, and the tab at index 4 is selected.
-            if (request != oq.helpNavigationRequest || oq.manualExpander != expander || !expander.IsExpanded || oq.settingsTabs.SelectedIndex != 4) return;
+            if (request != clock.helpNavigationRequest || clock.manualExpander != expander || !expander.IsExpanded || clock.settingsTabs.SelectedIndex != 4) return;
             // Layout is updated first so ScrollToTop works on the expanded content's current
             // extent.
             scroll.UpdateLayout();
             scroll.ScrollToTop();
         }
     }
-    private sealed class an {
-        public DesktopClock ot;
+    private sealed class HelpButtonScope {
+        public DesktopClock clock;
         public string topic;
-        public an() {
+        public HelpButtonScope() {
         }
-        public void ou(object sender, RoutedEventArgs e) {
+        public void HelpClicked(object sender, RoutedEventArgs e) {
             // Marking the event handled stops it from bubbling to outer handlers.
             e.Handled = true;
-            ot.ShowHelp(topic);
+            clock.ShowHelp(topic);
         }
     }
-    private sealed class ao {
+    private sealed class GradientColorsScope {
         /// <summary>
         /// Filled through the two setters below, which serve as color callbacks.
         /// </summary>
         public Color start;
         public Color end;
-        public ao() {
+        public GradientColorsScope() {
         }
-        public void ov(Color color) { start = color; }
-        public void ow(Color color) { end = color; }
+        public void SetStart(Color color) { start = color; }
+        public void SetEnd(Color color) { end = color; }
     }
-    private sealed class ap {
+    private sealed class GradientDialogScope {
         public ComboBox picker;
         public Border preview;
         public Slider slider;
@@ -163,9 +163,9 @@ internal sealed partial class DesktopClock : Window {
         public Window dialog;
         public Color start;
         public Color end;
-        public ap() {
+        public GradientDialogScope() {
         }
-        public void ox() {
+        public void UpdatePreview() {
             // Truncates to a whole percent, e.g. 37.8 becomes 37, and the same value drives both
             // the label and the brush.
             int offset = (int)slider.Value;
@@ -173,63 +173,63 @@ internal sealed partial class DesktopClock : Window {
             // The picker's index selects the gradient kind passed to MakeGradientBrush.
             preview.Background = MakeGradientBrush(start, end, picker.SelectedIndex, offset);
         }
-        public void oy(object sender, RoutedPropertyChangedEventArgs<double> e) {
+        public void OffsetChanged(object sender, RoutedPropertyChangedEventArgs<double> e) {
             updatePreview();
         }
-        public void oz(object sender, SelectionChangedEventArgs e) {
+        public void DirectionChanged(object sender, SelectionChangedEventArgs e) {
             updatePreview();
         }
-        public void pa(object sender, RoutedEventArgs e) {
+        public void AcceptClicked(object sender, RoutedEventArgs e) {
             // Setting DialogResult closes the dialog and makes ShowDialog return true.
             dialog.DialogResult = true;
         }
-        public void pb(object sender, RoutedEventArgs e) {
+        public void DialogLoaded(object sender, RoutedEventArgs e) {
             picker.Focus();
         }
     }
-    private sealed class ar {
+    private sealed class FontDialogScope {
         public List<FontFamily> fontNames;
         public ComboBox picker;
         public TextBlock preview;
         public Action updatePreview;
         public Window dialog;
-        public DesktopClock pc;
+        public DesktopClock clock;
         public bool clockFont;
-        public ar() {
+        public FontDialogScope() {
         }
         /// <summary>
         /// Compares against the time font or the date font depending on clockFont, ignoring case.
         /// </summary>
-        public bool pd(FontFamily font) { return string.Equals(font.Source, clockFont ? pc.CurrentAppearance.timeFontName : pc.dateFontName, StringComparison.OrdinalIgnoreCase); }
-        public void pe() {
+        public bool IsCurrentFont(FontFamily font) { return string.Equals(font.Source, clockFont ? clock.CurrentAppearance.timeFontName : clock.dateFontName, StringComparison.OrdinalIgnoreCase); }
+        public void UpdatePreview() {
             // Row 0 maps to the system message font, so row i shows fontNames[i - 1].
             preview.FontFamily = picker.SelectedIndex > 0 ? fontNames[picker.SelectedIndex - 1] : SystemFonts.MessageFontFamily;
             // Weight and style copy the live time or date text, so only the family differs in the
             // preview.
-            preview.FontWeight = clockFont ? pc.time.FontWeight : pc.date.FontWeight;
-            preview.FontStyle = clockFont ? pc.time.FontStyle : pc.date.FontStyle;
+            preview.FontWeight = clockFont ? clock.time.FontWeight : clock.date.FontWeight;
+            preview.FontStyle = clockFont ? clock.time.FontStyle : clock.date.FontStyle;
         }
-        public void pf(object sender, SelectionChangedEventArgs e) {
+        public void PickerChanged(object sender, SelectionChangedEventArgs e) {
             updatePreview();
         }
-        public void pg(object sender, RoutedEventArgs e) {
+        public void AcceptClicked(object sender, RoutedEventArgs e) {
             dialog.DialogResult = true;
         }
     }
-    private sealed class au {
+    private sealed class PresetDialogScope {
         public Window dialog;
         public ListBox picker;
-        public au() {
+        public PresetDialogScope() {
         }
-        public void ph(object sender, RoutedEventArgs e) {
+        public void ImportClicked(object sender, RoutedEventArgs e) {
             dialog.DialogResult = true;
         }
-        public void pi(object sender, System.Windows.Input.MouseButtonEventArgs e) {
+        public void ListDoubleClicked(object sender, System.Windows.Input.MouseButtonEventArgs e) {
             // A press closes the dialog only when it lands inside a ListBoxItem, so clicks on
             // blank space or the scrollbar do nothing.
             if (ItemsControl.ContainerFromElement(picker, e.OriginalSource as DependencyObject) is ListBoxItem) dialog.DialogResult = true;
         }
-        public void pj(object sender, RoutedEventArgs e) {
+        public void DialogLoaded(object sender, RoutedEventArgs e) {
             // Puts keyboard focus on the list so its selection can be changed with the keyboard at
             // once.
             picker.Focus();
