@@ -403,7 +403,7 @@ internal sealed partial class DesktopClock : Window {
         audio = AlarmFileName(encodedAudio);
         alarms[index] = new AlarmPreset((AlarmRepeat)repeat, minutes, duration, audio, weekdays, lastDate, blink);
       }
-      else alarms[index] = new AlarmPreset(AlarmRepeat.Disabled, 7 * 60, FavoriteCount, "", AllAlarmWeekdays, default(DateTime), 0);
+      else alarms[index] = new AlarmPreset(AlarmRepeat.Disabled, 7 * 60, 10, "", AllAlarmWeekdays, default(DateTime), 0);
       alarmLastDates[index] = DateTime.MinValue;
     }
   }

@@ -829,15 +829,14 @@ internal sealed partial class DesktopClock : Window
 
         public int GetImageDarkness()
         {
-            // Darkness is stored as the choice times FavoriteCount and divided back with integer
-            // division. For example, choice 3 with a FavoriteCount of 5 stores 15, which reads
-            // back as 3.
-            return appearance().imageDarkness / FavoriteCount;
+            // Darkness is stored as the choice times 10 and divided back with integer division.
+            // For example, choice 3 stores 30, which reads back as 3.
+            return appearance().imageDarkness / 10;
         }
 
         public void SetImageDarkness(int choice)
         {
-            appearance().imageDarkness = choice * FavoriteCount;
+            appearance().imageDarkness = choice * 10;
             apply();
         }
 

@@ -253,8 +253,8 @@ internal sealed partial class DesktopClock
         SettingsToggle(dateFontButtons, L("斜体", "Italic"), scope.GetFontItalic, scope.SetFontItalic);
         AlignFontControls(dateFontButtons);
         // Transparency runs from 0 to 100 percent in steps of 10 for the date and the time.
-        SettingsSlider(dateSettings, DateOpacityLabel, DateOpacityMinimum, DateOpacityMaximum, scope.GetDateTransparency, scope.SetDateTransparency, FavoriteCount, "%");
-        SettingsSlider(timePanel, ClockOpacityLabel, ClockOpacityMinimum, ClockOpacityMaximum, scope.GetTimeTransparency, scope.SetTimeTransparency, FavoriteCount, "%");
+        SettingsSlider(dateSettings, DateOpacityLabel, DateOpacityMinimum, DateOpacityMaximum, scope.GetDateTransparency, scope.SetDateTransparency, 10, "%");
+        SettingsSlider(timePanel, ClockOpacityLabel, ClockOpacityMinimum, ClockOpacityMaximum, scope.GetTimeTransparency, scope.SetTimeTransparency, 10, "%");
         WrapPanel fontButtons = new WrapPanel();
         timePanel.Children.Add(fontButtons);
         SettingsButton(fontButtons, L("時計のフォント…", "Clock font…"), scope.ChooseTimeFont);
@@ -275,7 +275,7 @@ internal sealed partial class DesktopClock
         var imageFitControl = SettingsChoice(appearancePanel, L("背景画像の表示方法", "Background image fit"), new[] { L("全体を表示（縦横比を維持）", "Show entire image"), L("画面いっぱい（縦横比を維持・一部切り取り）", "Fill and crop"), L("ウィンドウに合わせて伸縮", "Stretch to window") }, scope.GetImageFit, scope.SetImageFit);
         scope.imageFitCard = (FrameworkElement)((Grid)imageFitControl.Parent).Parent;
         string[] darknessLabels = new string[11];
-        for (int step = 0; step < darknessLabels.Length; step++) darknessLabels[step] = (step * FavoriteCount) + "%";
+        for (int step = 0; step < darknessLabels.Length; step++) darknessLabels[step] = (step * 10) + "%";
         darknessLabels[0] = L("0%（暗くしない）", "0% (original brightness)");
         // Darkness is stored in percent, one picker step per 10 percent.
         var imageDarknessControl = SettingsChoice(appearancePanel, L("背景画像の暗さ", "Background image darkness"), darknessLabels, scope.GetImageDarkness, scope.SetImageDarkness);
@@ -298,13 +298,13 @@ internal sealed partial class DesktopClock
     }
 
     /// <summary>
-    /// Hours from 5 up to the FavoriteCount boundary give Morning, hours from that boundary to
-    /// before 17 give Day, and every other hour gives Night; 3 or 18 o'clock both give Night.
+    /// Hours from 5 to before 10 give Morning, hours from 10 to before 17 give Day, and every
+    /// other hour gives Night; 3 or 18 o'clock both give Night.
     /// </summary>
     private static SettingsTheme SelectAutomaticTheme(DateTime now)
     {
-        if (now.Hour >= 5 && now.Hour < FavoriteCount) return SettingsTheme.Morning;
-        if (now.Hour >= FavoriteCount && now.Hour < 17) return SettingsTheme.Day;
+        if (now.Hour >= 5 && now.Hour < 10) return SettingsTheme.Morning;
+        if (now.Hour >= 10 && now.Hour < 17) return SettingsTheme.Day;
         return SettingsTheme.Night;
     }
 

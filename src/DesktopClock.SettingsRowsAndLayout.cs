@@ -243,12 +243,12 @@ internal sealed partial class DesktopClock : Window {
     }
 
     /// <summary>
-    /// Snapshots both profiles before any change. The history is capped at FavoriteCount entries by
+    /// Snapshots both profiles before any change. The history is capped at ten entries by
     /// dropping the oldest.
     /// </summary>
     void RandomizeClock() {
         randomHistory.Add(SerializeProfiles(false, true));
-        if (randomHistory.Count > FavoriteCount) randomHistory.RemoveAt(0);
+        if (randomHistory.Count > 10) randomHistory.RemoveAt(0);
         // Placement 4 is the middle cell of the 3×3 grid used by ApplyFullscreenPlacement.
         if (!worldClockMode) fullscreenPlacement = 4;
         // Analog or digital is picked with equal odds, and only that style's Appearance is
@@ -529,7 +529,7 @@ internal sealed partial class DesktopClock : Window {
         System.Windows.Media.Brush overlayText = date.Foreground;
         brandBar.BorderBrush = overlayText;
         brandBar.Background = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromArgb(32,
-            AllAlarmWeekdays, AllAlarmWeekdays, AllAlarmWeekdays)); brandBar.Margin = new Thickness(0,0,0,6);
+            127, 127, 127)); brandBar.Margin = new Thickness(0,0,0,6);
         brandBar.Opacity = windowSurface.Opacity = 1;
         date.Visibility = !hideDate ? Visibility.Visible : Visibility.Collapsed;
         dial.Visibility = !digital ? Visibility.Visible : Visibility.Collapsed;

@@ -60,7 +60,7 @@ internal sealed partial class DesktopClock : Window {
 	}
 
 	private static string WindowsRegionCode() {
-		StringBuilder value = new StringBuilder(DefaultDateSize);
+		StringBuilder value = new StringBuilder(16);
 		try {
 			if (GetUserDefaultGeoName(value, value.Capacity) > 0) return value.ToString();
 		} catch (EntryPointNotFoundException) {
@@ -110,7 +110,7 @@ internal sealed partial class DesktopClock : Window {
 	}
 
 	private static bool IsJapanRegion() {
-		StringBuilder value = new StringBuilder(DefaultDateSize);
+		StringBuilder value = new StringBuilder(16);
 		try {
 			if (GetUserDefaultGeoName(value, value.Capacity) > 0) return string.Equals(value.ToString(), "JP", StringComparison.OrdinalIgnoreCase);
 		} catch (EntryPointNotFoundException) {

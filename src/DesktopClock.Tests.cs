@@ -129,7 +129,7 @@ internal sealed partial class DesktopClock
         // Twelve randomizations overflow the history, so the two oldest snapshots are dropped and
         // only snapshots 2 to 11 stay undoable.
         for (int i = 0; i < 12; i++) { snapshots.Add(SerializeProfiles(false, true)); RandomizeClock(); }
-        if (randomHistory.Count != FavoriteCount)
+        if (randomHistory.Count != 10)
             throw new InvalidOperationException("Random history must stay bounded at ten entries.");
         for (int i = 11; i >= 2; i--) {
             UndoRandomClock();
@@ -177,9 +177,9 @@ internal sealed partial class DesktopClock
             ImageFitStretch(1)!=Stretch.UniformToFill || ImageFitStretch(2)!=Stretch.Fill)
             throw new InvalidOperationException("Background image fitting did not round-trip.");
         ResetSettings();
-        // The hour comes from FavoriteCount, so the alarm minutes below are counted from the time
-        // that produces.
-        DateTime futureTime=new DateTime(2026,11,22,FavoriteCount,30,40);
+        // 10:30:40 is in minute 630 of the day, so the alarm minutes below are counted from
+        // there.
+        DateTime futureTime=new DateTime(2026,11,22,10,30,40);
         // 631 must count as ahead and 630 must not, so an alarm less than a minute away (here
         // twenty seconds) is still accepted.
         if(!IsFutureAlarmTime(futureTime,631)||IsFutureAlarmTime(futureTime,630))
@@ -199,7 +199,7 @@ internal sealed partial class DesktopClock
             AlarmBlinkOpacity(1,.75)!=1||AlarmBlinkOpacity(1,1.25)!=.15||
             AlarmBlinkOpacity(0,1.25)!=1)
             throw new InvalidOperationException("Alarm blink rates are incorrect.");
-        alarms[0]=new AlarmPreset(AlarmRepeat.Daily,450,FavoriteCount,"",AllAlarmWeekdays,default(DateTime),2);
+        alarms[0]=new AlarmPreset(AlarmRepeat.Daily,450,10,"",AllAlarmWeekdays,default(DateTime),2);
         // Serializing and loading the alarms back must keep the blink rate, which is the last
         // constructor argument.
         string blinkingAlarms = SerializeAlarms(alarms);
