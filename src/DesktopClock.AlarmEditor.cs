@@ -81,7 +81,7 @@ internal sealed partial class DesktopClock : Window {
 
     // Rows whose alarm is disabled take this moment as their initial hour and minute.
     DateTime openedAt = DateTime.Now;
-    AlarmEditorRow[] rows = new AlarmEditorRow[3];
+    AlarmEditorRow[] rows = new AlarmEditorRow[AlarmCount];
     for (int index = 0; index < rows.Length; index++) rows[index] = AddAlarmEditorRow(help, index, alarms[index], openedAt);
 
     editor.Content = root;

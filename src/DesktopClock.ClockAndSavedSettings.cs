@@ -451,16 +451,16 @@ sealed partial class DesktopClock : System.Windows.Window {
         target.imageDarkness = values.Length >= 43 && int.TryParse(values[42], out int savedDarkness) && savedDarkness >= 0 && savedDarkness <= 100 && savedDarkness % 10 == 0 ? savedDarkness : 60;
         target.imageFit = values.Length >= 42 && int.TryParse(values[41], out int savedImageFit) && savedImageFit >= 0 && savedImageFit < ImageFitValues.Length ? savedImageFit : 0;
         // Gradient colours fall back to DefaultBackground and DefaultGradientEnd, and the
-        // direction falls back to 3 when it is out of GradientEnds' range.
+        // direction falls back to DefaultGradientDirection when it is out of GradientEnds' range.
         target.gradientStart = values.Length >= 30 ? DecodeColor(values[27]) ?? DefaultBackground : DefaultBackground;
         target.gradientEnd = values.Length >= 30 ? DecodeColor(values[28]) ?? DefaultGradientEnd : DefaultGradientEnd;
-        target.gradientDirection = values.Length >= 31 && int.TryParse(values[30], out int savedDirection) && savedDirection >= 0 && savedDirection < GradientEnds.Length ? savedDirection : 3;
+        target.gradientDirection = values.Length >= 31 && int.TryParse(values[30], out int savedDirection) && savedDirection >= 0 && savedDirection < GradientEnds.Length ? savedDirection : DefaultGradientDirection;
         target.gradientOffset = values.Length >= 32 && TryParseGradientOffset(values[31], out int savedGradientOffset) ? savedGradientOffset : 0;
         // The image path may be up to 32767 characters. The image is loaded only when background 5
         // is selected.
         target.backgroundImagePath = values.Length >= 30 && TryDecodeText(values[29], out string imagePath, 32767) ? imagePath : "";
         target.backgroundImage = null;
-        if (target.backgroundIndex == 5) {
+        if (target.backgroundIndex == ImageBackground) {
             target.backgroundImage = LoadBackgroundImage(target.backgroundImagePath);
             // 保存されたファイルがなくなった場合は通常背景へ戻す
             if (target.backgroundImage == null) target.backgroundIndex = 0;
@@ -516,7 +516,7 @@ sealed partial class DesktopClock : System.Windows.Window {
         return string.Format(culture, "{0}|{1}|{2}|{3}|{4}|{5}|{6}|{7}|{8}",
             digital, profile.dateSize, profile.timeSize,
             // 画像を含めない書き出しでは、画像背景を通常背景として保存する
-            profile.backgroundIndex == 5 && !includePosition && !includeLocalImage ? 0 : profile.backgroundIndex,
+            profile.backgroundIndex == ImageBackground && !includePosition && !includeLocalImage ? 0 : profile.backgroundIndex,
             includePosition ? (wallpaperMode ? normalPosition.X : Left).ToString("R", CultureInfo.InvariantCulture) : "", includePosition ? (wallpaperMode ? normalPosition.Y : Top).ToString("R", CultureInfo.InvariantCulture) : "",
             EncodeColor(profile.customBackground), EncodeOptionalColor(customTimeColor), EncodeOptionalColor(profile.customFrameColor))
             + string.Concat(Array.ConvertAll(handColors, color => "|" + EncodeOptionalColor(color)))

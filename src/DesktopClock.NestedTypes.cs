@@ -34,7 +34,7 @@ sealed partial class DesktopClock : Window
     {
         public bool hideSeconds, fontBold, fontItalic, timeFontBold, timeFontItalic, squareCorners, rectangularDial, circularDigital;
         public int dateTransparency, timeTransparency, imageDarkness = 60;
-        public int frameStyle, gradientOffset, gradientDirection = 3;
+        public int frameStyle, gradientOffset, gradientDirection = DefaultGradientDirection;
         public bool dateBelow, hideDate;
         public bool hideFrame, frameShadow;
         public Color? customFrameColor;
@@ -44,7 +44,7 @@ sealed partial class DesktopClock : Window
         public int backgroundIndex;
         public string backgroundImagePath = "";
         public Brush backgroundImage;
-        public int imageFit, dateSize = 16, timeSize = 48, dateSpacing = 8;
+        public int imageFit, dateSize = DefaultDateSize, timeSize = DefaultTimeSize, dateSpacing = 8;
         public string dateFontName = "", timeFontName = "";
         /// <summary>
         /// MemberwiseClone is shallow, so a copy shares the same backgroundImage Brush object with
@@ -72,10 +72,10 @@ sealed partial class DesktopClock : Window
         public readonly int Weekdays;
         public readonly DateTime OnceDate;
         /// <summary>
-        /// The default weekdays value of 127 has all seven low bits set.
+        /// The default weekdays value, AllAlarmWeekdays, has all seven low bits set.
         /// </summary>
         public AlarmPreset(AlarmRepeat repeat, int minutes, int duration, string audioName,
-            int weekdays = 127, DateTime onceDate = default(DateTime), int blink = 0)
+            int weekdays = AllAlarmWeekdays, DateTime onceDate = default(DateTime), int blink = 0)
         {
             Repeat = repeat;
             Minutes = minutes;

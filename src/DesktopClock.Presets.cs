@@ -466,7 +466,7 @@ internal sealed partial class DesktopClock : Window
         values[26] = values[26] ?? bool.FalseString;
         values[27] = values[27] ?? EncodeColor(DefaultBackground);
         values[28] = values[28] ?? EncodeColor(DefaultGradientEnd);
-        values[30] = values[30] ?? 3.ToString(CultureInfo.InvariantCulture);
+        values[30] = values[30] ?? DefaultGradientDirection.ToString(CultureInfo.InvariantCulture);
         values[31] = values[31] ?? "0";
         values[32] = values[32] ?? bool.FalseString;
         values[33] = values[33] ?? bool.FalseString;
@@ -504,7 +504,7 @@ internal sealed partial class DesktopClock : Window
     private static bool TryParseGradientOffset(string value, out int offset)
     {
         return int.TryParse(value, NumberStyles.Integer, CultureInfo.InvariantCulture, out offset) &&
-            offset >= 0 && offset <= MaxGradientOffset && offset % 5 == 0;
+            offset >= 0 && offset <= MaxGradientOffset && offset % GradientOffsetStep == 0;
     }
     /// <summary>
     /// Accepts only an index into DialMarkerValues.

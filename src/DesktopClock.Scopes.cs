@@ -77,7 +77,7 @@ internal sealed partial class DesktopClock : Window
                 return;
             }
             // Each editor row becomes one preset, and the array has room for three.
-            context.updated = new AlarmPreset[3];
+            context.updated = new AlarmPreset[AlarmCount];
             for (int index = 0; index < rows.Length; index++)
             {
                 AlarmEditorRow row = rows[index];
@@ -808,7 +808,7 @@ internal sealed partial class DesktopClock : Window
                     return;
                 }
             }
-            else if ((choice == 4 || choice == 5 && appearance().backgroundImage == null) && !clock.ChooseBackground(choice))
+            else if ((choice == GradientBackground || choice == ImageBackground && appearance().backgroundImage == null) && !clock.ChooseBackground(choice))
             {
                 return;
             }
@@ -844,12 +844,12 @@ internal sealed partial class DesktopClock : Window
         {
             // Darkness and image fit apply only to background 5, so both cards show only when it
             // is selected.
-            darknessCard.Visibility = appearance().backgroundIndex == 5 ? Visibility.Visible : Visibility.Collapsed;
+            darknessCard.Visibility = appearance().backgroundIndex == ImageBackground ? Visibility.Visible : Visibility.Collapsed;
         }
 
         public void UpdateImageFitCard()
         {
-            imageFitCard.Visibility = appearance().backgroundIndex == 5 ? Visibility.Visible : Visibility.Collapsed;
+            imageFitCard.Visibility = appearance().backgroundIndex == ImageBackground ? Visibility.Visible : Visibility.Collapsed;
         }
 
         public bool GetHideFrame()
@@ -1139,7 +1139,7 @@ internal sealed partial class DesktopClock : Window
             // The trimmed name is stored as UTF-8 bytes in Base64, so any characters fit on the
             // single name line under the header.
             string encodedName = Convert.ToBase64String(Encoding.UTF8.GetBytes(name.Text.Trim()));
-            if (!WriteStoredSettings(FavoriteKey(slot()), "# DesktopClock Favorites 3\nname:" + encodedName + "\n" + clock.SerializeProfiles(false, true)))
+            if (!WriteStoredSettings(FavoriteKey(slot()), ProfileFavoriteHeader + "\nname:" + encodedName + "\n" + clock.SerializeProfiles(false, true)))
             {
                 MessageBox.Show(clock.SettingsOwner, L("お気に入りを登録できませんでした。", "Could not save the favorite."));
             }

@@ -304,7 +304,7 @@ internal sealed partial class DesktopClock : Window {
         // 5, files are tried in wrap-around order from a random start until one loads. The index
         // falls back to 0–4 only if the profile still has no image.
         profile.backgroundIndex = randomAppearance.Next(profile.backgroundImage == null && backgroundFiles.Length == 0 ? 5 : 6);
-        if (profile.backgroundIndex == 5 && backgroundFiles.Length > 0) {
+        if (profile.backgroundIndex == ImageBackground && backgroundFiles.Length > 0) {
             int first = randomAppearance.Next(backgroundFiles.Length);
             for (int offset = 0; offset < backgroundFiles.Length; offset++) {
                 string file = backgroundFiles[(first + offset) % backgroundFiles.Length];
@@ -321,7 +321,7 @@ internal sealed partial class DesktopClock : Window {
         profile.gradientEnd = RandomClockColor();
         profile.gradientDirection = randomAppearance.Next(GradientEnds.Length);
         // The offset takes one of 20 values from 0 to 95 in steps of 5.
-        profile.gradientOffset = randomAppearance.Next(20) * 5;
+        profile.gradientOffset = randomAppearance.Next(20) * GradientOffsetStep;
         profile.customDateColor = null;
         // The frame color is chosen to contrast with the new background. Date and marker colors
         // are reset to null.
@@ -367,7 +367,7 @@ internal sealed partial class DesktopClock : Window {
     void UndoRandomClock() {
         if (randomHistory.Count == 0) return;
         string previous = randomHistory[randomHistory.Count - 1];
-        if (!ApplyImportedSettings("# DesktopClock Favorites 3\n" + previous, true)) return;
+        if (!ApplyImportedSettings(ProfileFavoriteHeader + "\n" + previous, true)) return;
         randomHistory.RemoveAt(randomHistory.Count - 1);
         RefreshSettingsControls();
         if (IsLoaded && !wallpaperMode) {

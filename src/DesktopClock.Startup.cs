@@ -179,8 +179,8 @@ internal sealed partial class DesktopClock : Window {
 		hands = new Line[3];
 		dialNumbers = new TextBlock[12];
 		dialBars = new Line[12];
-		alarms = new AlarmPreset[3];
-		alarmLastDates = new DateTime[3];
+		alarms = new AlarmPreset[AlarmCount];
+		alarmLastDates = new DateTime[AlarmCount];
 		pendingAlarms = new Queue<AlarmPreset>();
 		alarmElapsed = new Stopwatch();
 		alarmStop = new Button { Content = L("アラームを停止", "Stop alarm"), Visibility = Visibility.Collapsed, HorizontalAlignment = HorizontalAlignment.Center, Padding = new Thickness(10, 4, 10, 4), Margin = new Thickness(0, 5, 0, 0) };

@@ -325,18 +325,18 @@ internal sealed partial class DesktopClock
         // Every direction must produce a different end point and a start point distinct from it,
         // and exactly eight distinct end points must exist.
         for(int i=0;i<GradientEnds.Length;i++){
-            gradientDirection=i;ApplyBackground(4);
+            gradientDirection=i;ApplyBackground(GradientBackground);
             var gradient=(LinearGradientBrush)windowSurface.Background;
             if(!directions.Add(gradient.EndPoint)||gradient.StartPoint==gradient.EndPoint)
                 throw new InvalidOperationException("Gradient directions must be distinct.");
         }
         if(directions.Count!=8) throw new InvalidOperationException("Expected eight gradient directions.");
-        gradientDirection=6;gradientOffset=35;ApplyBackground(4);
+        gradientDirection=6;gradientOffset=35;ApplyBackground(GradientBackground);
         string gradientSettings=ExportSettingsText();
         ResetSettings();
         // Direction 6 must end at (0, 0.5), and an offset of 35 must place the middle stop at 0.35
         // in the start color.
-        if(!ApplyImportedSettings(gradientSettings, false)||backgroundIndex!=4||
+        if(!ApplyImportedSettings(gradientSettings, false)||backgroundIndex!=GradientBackground||
             !(windowSurface.Background is LinearGradientBrush)||gradientStart!=Colors.Navy||gradientEnd!=Colors.Teal||
             gradientDirection!=6||gradientOffset!=35||((LinearGradientBrush)windowSurface.Background).EndPoint!=new Point(0,.5)||
             ((LinearGradientBrush)windowSurface.Background).GradientStops[1].Offset!=.35||
@@ -349,7 +349,7 @@ internal sealed partial class DesktopClock
             throw new InvalidOperationException("Off-step gradient offset was accepted.");
         // The image path points to a file that does not exist, and the exported text must not
         // contain it.
-        backgroundImagePath=Path.Combine(Path.GetTempPath(),"DesktopClock-nonexistent-background.png");ApplyBackground(5);
+        backgroundImagePath=Path.Combine(Path.GetTempPath(),"DesktopClock-nonexistent-background.png");ApplyBackground(ImageBackground);
         string imageSettings=ExportSettingsText();
         // Importing settings that have no image path must fall back to background 0, and loading a
         // missing image must return null.
@@ -471,7 +471,7 @@ internal sealed partial class DesktopClock
             throw new InvalidOperationException("The analog frame shape did not survive export and import.");
         // A favorite is a header line, a name line holding the name's UTF-8 bytes in Base64 after
         // "name:", and then the serialized profiles.
-        string favorite = "# DesktopClock Favorites 3\nname:" + Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes("仕事用")) + "\n" +
+        string favorite = ProfileFavoriteHeader + "\nname:" + Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes("仕事用")) + "\n" +
             SerializeProfiles(false,true);
         if(ReadFavoriteName(favorite)!="仕事用") throw new InvalidOperationException("The favorite name did not round-trip.");
         ResetSettings();
@@ -572,7 +572,7 @@ internal sealed partial class DesktopClock
         if(!ApplyImportedSettings(resetFrameColor, false)||customFrameColor!=Colors.White)
             throw new InvalidOperationException("Editable frame color was not applied.");
         // Text with the older header line and the non-portable settings must still be accepted.
-        if(!ApplyImportedSettings("DesktopClock Settings 1\n" + SerializeSettings(false,false,null)+"\n", false))
+        if(!ApplyImportedSettings(SettingsHeader + "\n" + SerializeSettings(false,false,null)+"\n", false))
             throw new InvalidOperationException("Legacy settings file was not accepted.");
         // The standard date format for the ja-JP culture must end with the parenthesised suffix
         // shown.

@@ -125,7 +125,7 @@ internal sealed partial class DesktopClock : System.Windows.Window
         {
             return ChooseColor(customBackground, color => customBackground = color);
         }
-        if (index == 4)
+        if (index == GradientBackground)
         {
             // The colors stay in locals and reach the fields only after both color pickers and the
             // options dialog succeed, so canceling at any step leaves the gradient unchanged. The
@@ -144,7 +144,7 @@ internal sealed partial class DesktopClock : System.Windows.Window
             gradientDirection = direction;
             gradientOffset = offset;
         }
-        if (index == 5)
+        if (index == ImageBackground)
         {
             var dialog = new OpenFileDialog { Title = L("背景画像を選ぶ", "Choose a background image"), Filter = L("画像ファイル", "Image files") + " (*.png;*.jpg;*.jpeg;*.bmp)|*.png;*.jpg;*.jpeg;*.bmp", CheckFileExists = true, FileName = "" };
             // The file dialog opens in BackgroundImagesFolder only when EnsureLocalFolder returns
@@ -252,12 +252,12 @@ internal sealed partial class DesktopClock : System.Windows.Window
         Slider slider = new Slider
         {
             Minimum = 0,
-            Maximum = 95,
+            Maximum = MaxGradientOffset,
             Value = gradientOffset,
-            TickFrequency = 5,
+            TickFrequency = GradientOffsetStep,
             IsSnapToTickEnabled = true,
-            SmallChange = 5,
-            LargeChange = 5,
+            SmallChange = GradientOffsetStep,
+            LargeChange = GradientOffsetStep,
             IsMoveToPointEnabled = true
         };
         string offsetLabel = L("色の変化を始める位置", "Start of color transition");
@@ -424,7 +424,7 @@ internal sealed partial class DesktopClock : System.Windows.Window
     bool CanPanBackground()
     {
         return wallpaperMode
-            && backgroundIndex == 5
+            && backgroundIndex == ImageBackground
             && CurrentAppearance.imageFit == 1
             && windowSurface.Background is DrawingBrush
             && ((DrawingBrush)windowSurface.Background).Drawing != null
@@ -504,12 +504,12 @@ internal sealed partial class DesktopClock : System.Windows.Window
     {
         backgroundIndex = index;
         // The black matte behind the surface is used only for image backgrounds.
-        imageMatte.Background = index == 5 ? System.Windows.Media.Brushes.Black : null;
-        if (index == 4)
+        imageMatte.Background = index == ImageBackground ? System.Windows.Media.Brushes.Black : null;
+        if (index == GradientBackground)
         {
             windowSurface.Background = MakeGradientBrush(gradientStart, gradientEnd, gradientDirection, gradientOffset);
         }
-        else if (index == 5)
+        else if (index == ImageBackground)
         {
             if (backgroundImage != null)
             {
@@ -601,7 +601,7 @@ internal sealed partial class DesktopClock : System.Windows.Window
     {
         return appearance.backgroundIndex == 2
             || (appearance.backgroundIndex == 0 && Brightness(appearance.customBackground) > 145)
-            || (appearance.backgroundIndex == 4
+            || (appearance.backgroundIndex == GradientBackground
                 && (Brightness(appearance.gradientStart) + Brightness(appearance.gradientEnd)) / 2 > 145);
     }
 
@@ -613,7 +613,7 @@ internal sealed partial class DesktopClock : System.Windows.Window
     /// </summary>
     MediaColor GetShadowColor()
     {
-        double shadowBrightness = backgroundIndex == 4
+        double shadowBrightness = backgroundIndex == GradientBackground
             ? (Brightness(gradientStart) * (1 + gradientOffset / 100.0)
                 + Brightness(gradientEnd) * (1 - gradientOffset / 100.0)) / 2
             : IsLightBackground(CurrentAppearance) ? 255 : 0;
