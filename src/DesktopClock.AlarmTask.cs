@@ -18,7 +18,7 @@ internal sealed partial class DesktopClock
     private static bool TryConfigureAlarmTask(AlarmPreset[] presets, bool enabled)
     {
         string userSid;
-        try { using (WindowsIdentity it = WindowsIdentity.GetCurrent()) { userSid = it.User.Value; } }
+        try { using (WindowsIdentity identity = WindowsIdentity.GetCurrent()) { userSid = identity.User.Value; } }
         catch (COMException) { return false; }
         catch (IOException) { return false; }
         catch (UnauthorizedAccessException) { return false; }

@@ -315,9 +315,9 @@ sealed partial class DesktopClock : System.Windows.Window {
     /// rejected so that a decoded value cannot split a stored record or an exported line. Null
     /// input fails, and an empty string succeeds as "".
     /// </summary>
-    static bool TryDecodeText(string encoded, out string font, int maxLength = 255) {
-        font = ""; if (encoded == null || encoded.Length > ((long)maxLength * 4 + 2) / 3 * 4) return false;
-        try { font = new UTF8Encoding(false, true).GetString(Convert.FromBase64String(encoded)); return font.Length <= maxLength && font.IndexOfAny(new[] { '\0', '\r', '\n' }) < 0; } catch (FormatException) { return false; } catch (DecoderFallbackException) { return false; }
+    static bool TryDecodeText(string encoded, out string text, int maxLength = 255) {
+        text = ""; if (encoded == null || encoded.Length > ((long)maxLength * 4 + 2) / 3 * 4) return false;
+        try { text = new UTF8Encoding(false, true).GetString(Convert.FromBase64String(encoded)); return text.Length <= maxLength && text.IndexOfAny(new[] { '\0', '\r', '\n' }) < 0; } catch (FormatException) { return false; } catch (DecoderFallbackException) { return false; }
     }
 
     /// <summary>
@@ -420,8 +420,8 @@ sealed partial class DesktopClock : System.Windows.Window {
         bool parsedRectangularDial;
         target.rectangularDial = values.Length >= 37 && bool.TryParse(values[36], out parsedRectangularDial) ? parsedRectangularDial : false;
         target.dialMarkerColor = values.Length >= 38 ? DecodeColor(values[37]) : null;
-        bool parsedBox;
-        target.circularDigital = values.Length >= 39 && bool.TryParse(values[38], out parsedBox) ? parsedBox : false;
+        bool parsedCircularDigital;
+        target.circularDigital = values.Length >= 39 && bool.TryParse(values[38], out parsedCircularDigital) ? parsedCircularDigital : false;
         bool parsedFontBold;
         target.fontBold = values.Length >= 41 && bool.TryParse(values[39], out parsedFontBold) ? parsedFontBold : false;
         bool parsedFontItalic;

@@ -23,7 +23,7 @@ internal sealed partial class DesktopClock : Window
     private void OnWorkspaceMetricsSizeChanged(object sender, SizeChangedEventArgs e) { ApplyImagePan(); }
     private void OnWorkspaceHostSizeChanged(object sender, SizeChangedEventArgs e) { QueueWorldClockFit(); }
     private void OnClockFitHostLoaded(object sender, EventArgs e) { QueueWorldClockFit(); }
-    private void OnClockFitHostUnloaded(object sender, EventArgs e) { PositionFullscreenWorldDifference(); }
+    private void OnLayoutUpdated(object sender, EventArgs e) { PositionFullscreenWorldDifference(); }
     /// <summary>
     /// Capture is released before the refit is queued, so the fit runs only after the drag on
     /// layout has ended.

@@ -23,7 +23,6 @@ using System.Windows.Media.Animation;
 using System.Windows.Media.Effects;
 using System.Windows.Shapes;
 using System.Windows.Threading;
-using fs=System.Windows.FontStyles;using fw=System.Windows.FontWeights;using sb=System.Windows.Media.SolidColorBrush;using wm=System.Windows.Controls.MediaState;
 
 sealed partial class DesktopClock: Window {
 	/// <summary>

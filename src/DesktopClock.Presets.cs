@@ -268,9 +268,9 @@ internal sealed partial class DesktopClock : Window
         // copied key itself, ReadEditableSettings sees a duplicate and the import fails.
         CopyModeKeys(sections[AnalogSection], digital, AnalogExportFields);
         CopyModeKeys(sections[DigitalSection], analog, DigitalExportFields);
-        string a = ReadEditableSettings(analog.ToArray());
-        string d = ReadEditableSettings(digital.ToArray());
-        return a == null || d == null ? null : a + "\n" + d;
+        string analogProfile = ReadEditableSettings(analog.ToArray());
+        string digitalProfile = ReadEditableSettings(digital.ToArray());
+        return analogProfile == null || digitalProfile == null ? null : analogProfile + "\n" + digitalProfile;
     }
 
     /// <summary>
@@ -568,18 +568,18 @@ internal sealed partial class DesktopClock : Window
             values.Length != 53 && values.Length != 54) || values[4] != "" || values[5] != "")
             return false;
         int number;
-        string legacyText;
+        string decoded;
         // From 23 fields on, field 22 must decode as text of at most 255 characters.
-        if (values.Length >= 23 && !TryDecodeText(values[22], out legacyText, 255)) return false;
-        bool legacy;
+        if (values.Length >= 23 && !TryDecodeText(values[22], out decoded, 255)) return false;
+        bool flag;
         foreach (int field in new int[] { 0, 15, 16, 19, 20, 21 })
-            if (!bool.TryParse(values[field], out legacy)) return false;
+            if (!bool.TryParse(values[field], out flag)) return false;
         if (values.Length >= 27)
-            if (!bool.TryParse(values[23], out legacy) ||
-                !bool.TryParse(values[24], out legacy) ||
+            if (!bool.TryParse(values[23], out flag) ||
+                !bool.TryParse(values[24], out flag) ||
                 !int.TryParse(values[25], out number) ||
                 number < 0 || number >= FrameStyleValues.Length ||
-                !bool.TryParse(values[26], out legacy))
+                !bool.TryParse(values[26], out flag))
                 return false;
         // Field 29 must be empty unless allowLocalImage is true. Fields 42, 49 and 50 run 0 to 100
         // in steps of 10, and field 47 runs -160 to 640 in steps of 8, e.g. -8 passes but 12
@@ -587,25 +587,25 @@ internal sealed partial class DesktopClock : Window
         if ((values.Length >= 30 && (DecodeColor(values[27]) == null ||
             DecodeColor(values[28]) == null || values[29] != "" && !allowLocalImage)) ||
             (values.Length >= 31 && (!int.TryParse(values[30], out number) || number < 0 || number >= GradientEnds.Length)) ||
-            (values.Length >= 33 && !bool.TryParse(values[32], out legacy)) ||
-            (values.Length >= 35 && (!bool.TryParse(values[33], out legacy) ||
-            !bool.TryParse(values[34], out legacy))) ||
+            (values.Length >= 33 && !bool.TryParse(values[32], out flag)) ||
+            (values.Length >= 35 && (!bool.TryParse(values[33], out flag) ||
+            !bool.TryParse(values[34], out flag))) ||
             (values.Length >= 36 && !TryParseDialMarkerStyle(values[35], out number)) ||
-            (values.Length >= 37 && !bool.TryParse(values[36], out legacy)) ||
+            (values.Length >= 37 && !bool.TryParse(values[36], out flag)) ||
             (values.Length >= 38 && values[37].Length > 0 &&
             DecodeColor(values[37]) == null) ||
-            (values.Length >= 39 && !bool.TryParse(values[38], out legacy)) ||
-            (values.Length >= 41 && (!bool.TryParse(values[39], out legacy) ||
-            !bool.TryParse(values[40], out legacy))) ||
-            (values.Length >= 45 && (!bool.TryParse(values[43], out legacy) || !TryDecodeText(values[44], out legacyText, 30))) ||
-            (values.Length >= 53 && (!TryDecodeText(values[48], out legacyText, 255) ||
+            (values.Length >= 39 && !bool.TryParse(values[38], out flag)) ||
+            (values.Length >= 41 && (!bool.TryParse(values[39], out flag) ||
+            !bool.TryParse(values[40], out flag))) ||
+            (values.Length >= 45 && (!bool.TryParse(values[43], out flag) || !TryDecodeText(values[44], out decoded, 30))) ||
+            (values.Length >= 53 && (!TryDecodeText(values[48], out decoded, 255) ||
             !int.TryParse(values[49], out number) || number < 0 || number > 100 || number % 10 != 0 ||
             !int.TryParse(values[50], out number) || number < 0 || number > 100 || number % 10 != 0 ||
-            !bool.TryParse(values[51], out legacy) || !bool.TryParse(values[52], out legacy))) ||
-            (values.Length >= 46 && (!bool.TryParse(values[45], out legacy) ||
-            legacy && values[23] == bool.TrueString)) ||
+            !bool.TryParse(values[51], out flag) || !bool.TryParse(values[52], out flag))) ||
+            (values.Length >= 46 && (!bool.TryParse(values[45], out flag) ||
+            flag && values[23] == bool.TrueString)) ||
             (values.Length >= 54 && (!int.TryParse(values[53], out number) || number < 0 || number >= 9)) ||
-            (values.Length >= 48 && (!bool.TryParse(values[46], out legacy) ||
+            (values.Length >= 48 && (!bool.TryParse(values[46], out flag) ||
             !int.TryParse(values[47], out number) || number < -160 || number > 640 || number % 8 != 0)) ||
             (values.Length >= 43 && (!int.TryParse(values[42], out number) || number < 0 || number > 100 || number % 10 != 0)) ||
             (values.Length >= 42 && (!int.TryParse(values[41], out number) || number < 0 || number >= ImageFitValues.Length)) ||

@@ -78,10 +78,10 @@ internal sealed partial class DesktopClock
         fullScreen.Margin = new Thickness(0, 4, 6, 4);
         placementCard.MinHeight = placementCard.Height = 46;
         placementCard.Margin = new Thickness(6, 4, 0, 4);
-        var placementBorder = (Grid)((Border)placementCard).Child;
-        placementBorder.Margin = new Thickness(8, 7, 8, 7);
-        placementBorder.ColumnDefinitions[0].Width = GridLength.Auto;
-        placementBorder.ColumnDefinitions[1].Width = new GridLength(1, GridUnitType.Star);
+        var placementGrid = (Grid)((Border)placementCard).Child;
+        placementGrid.Margin = new Thickness(8, 7, 8, 7);
+        placementGrid.ColumnDefinitions[0].Width = GridLength.Auto;
+        placementGrid.ColumnDefinitions[1].Width = new GridLength(1, GridUnitType.Star);
         refreshSettingsControls.Add(scope.UpdatePlacementCard);
         var randomButtons = new WrapPanel { Margin = new Thickness(0, 4, 0, 4) };
         modePanel.Children.Add(randomButtons);

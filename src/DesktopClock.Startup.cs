@@ -39,7 +39,6 @@ using MessageBox = System.Windows.MessageBox;
 using Path = System.IO.Path;
 using Point = System.Windows.Point;
 using TextBox = System.Windows.Controls.TextBox;
-using Timer = System.Windows.Threading.DispatcherTimer;
 
 internal sealed partial class DesktopClock : Window {
 	private static void DiscoverLanguages(string folder) {
@@ -170,7 +169,7 @@ internal sealed partial class DesktopClock : Window {
 		face = new Canvas { Width = 220, Height = 220, HorizontalAlignment = HorizontalAlignment.Center };
 		analogPeriod = new TextBlock { HorizontalAlignment = HorizontalAlignment.Center, Margin = new Thickness(0, 4, 0, 0) };
 		digitalPeriod = new Run();
-		hideTimer = new Timer { Interval = TimeSpan.FromSeconds(5) };
+		hideTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(5) };
 		showAnalogPeriod = true;
 		dial = new Viewbox { HorizontalAlignment = HorizontalAlignment.Center };
 		hour = new RotateTransform(0, 110, 110);
@@ -184,8 +183,8 @@ internal sealed partial class DesktopClock : Window {
 		pendingAlarms = new Queue<AlarmPreset>();
 		alarmElapsed = new Stopwatch();
 		alarmStop = new Button { Content = L("アラームを停止", "Stop alarm"), Visibility = Visibility.Collapsed, HorizontalAlignment = HorizontalAlignment.Center, Padding = new Thickness(10, 4, 10, 4), Margin = new Thickness(0, 5, 0, 0) };
-		alarmPreviewTimer = new Timer { Interval = TimeSpan.FromSeconds(3) };
-		timer = new Timer { Interval = TimeSpan.FromMilliseconds(150) };
+		alarmPreviewTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(3) };
+		timer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(150) };
 		imageMatte = new Border();
 		windowSurface = new Border { CornerRadius = ClockCornerRadius };
 		wallpaperView = new Viewbox { Margin = new Thickness(32), Stretch = Stretch.None };

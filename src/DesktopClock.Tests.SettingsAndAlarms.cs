@@ -8,8 +8,8 @@ internal sealed partial class DesktopClock : Window
 {
     private static void CheckLocalizedSettings()
     {
-        bool languageUsed = useJapanese;
-        LanguageCatalog languageCatalog = activeLanguage;
+        bool japaneseUsed = useJapanese;
+        LanguageCatalog previousLanguage = activeLanguage;
         activeLanguage = null;
         try
         {
@@ -104,8 +104,8 @@ internal sealed partial class DesktopClock : Window
         }
         finally
         {
-            useJapanese = languageUsed;
-            activeLanguage = languageCatalog;
+            useJapanese = japaneseUsed;
+            activeLanguage = previousLanguage;
         }
     }
 
@@ -159,20 +159,20 @@ internal sealed partial class DesktopClock : Window
             GetAlarmMinutes(firstAlarmEditor) != 23 * 60 + 59)
             throw new InvalidOperationException("23:59 could not be selected.");
         LoadAlarms("scheduler\n1|425|10|");
-        DateTime noon = new DateTime(2026, 1, 1, 7, 30, 0, 0);
+        DateTime alarmTime = new DateTime(2026, 1, 1, 7, 30, 0, 0);
         if (!useAlarmScheduler ||
             alarms[0].Minutes != 425 ||
-            NextAlarmTime(noon.AddSeconds(-1), 450, AllAlarmWeekdays) != noon ||
-            NextAlarmTime(noon, 450, AllAlarmWeekdays) != noon.AddDays(1))
+            NextAlarmTime(alarmTime.AddSeconds(-1), 450, AllAlarmWeekdays) != alarmTime ||
+            NextAlarmTime(alarmTime, 450, AllAlarmWeekdays) != alarmTime.AddDays(1))
             throw new InvalidOperationException("Scheduled alarm settings or trigger dates were incorrect.");
         int fridayBit = 1 << (int)DayOfWeek.Friday;
-        if (NextAlarmTime(noon.AddDays(-1), 450, fridayBit) != noon.AddDays(1))
+        if (NextAlarmTime(alarmTime.AddDays(-1), 450, fridayBit) != alarmTime.AddDays(1))
             throw new InvalidOperationException("The scheduler did not skip unselected weekdays.");
         LoadAlarms(null);
         if (useAlarmScheduler)
             throw new InvalidOperationException("Scheduled alarms should be off by default.");
         alarms[0] = new AlarmPreset(AlarmRepeat.Once, 450, 5, "clock.mp3",
-            AllAlarmWeekdays, noon.Date, 0);
+            AllAlarmWeekdays, alarmTime.Date, 0);
         alarms[1] = new AlarmPreset(AlarmRepeat.Daily, 450, 3600, "",
             fridayBit | (1 << (int)DayOfWeek.Thursday), default(DateTime), 0);
         alarms[2] = new AlarmPreset(AlarmRepeat.Disabled, 450,
@@ -181,7 +181,7 @@ internal sealed partial class DesktopClock : Window
         LoadAlarms(saved);
         if (alarms[0].AudioName != "clock.mp3" ||
             alarms[1].Duration != 3600 ||
-            alarms[0].OnceDate != noon.Date || alarms[1].Weekdays != 48)
+            alarms[0].OnceDate != alarmTime.Date || alarms[1].Weekdays != 48)
             throw new InvalidOperationException("Alarm preferences did not round-trip.");
         string[] soundPaths = new[]
         {
@@ -192,21 +192,21 @@ internal sealed partial class DesktopClock : Window
             FindAlarmSound(soundPaths, "C:\\Other\\Clock.mp3") != -1)
             throw new InvalidOperationException("Alarm sound selection must match a name within Alarm Sounds.");
         lastAlarmMinute = DateTime.MinValue;
-        if (CheckAlarmSchedule(noon.AddDays(-1)) || pendingAlarms.Count != 0)
+        if (CheckAlarmSchedule(alarmTime.AddDays(-1)) || pendingAlarms.Count != 0)
             throw new InvalidOperationException("An alarm fired on an unselected day or on the wrong one-time date.");
-        lastAlarmMinute = noon;
-        if (CheckAlarmSchedule(noon.AddSeconds(10)) || pendingAlarms.Count != 0)
+        lastAlarmMinute = alarmTime;
+        if (CheckAlarmSchedule(alarmTime.AddSeconds(10)) || pendingAlarms.Count != 0)
             throw new InvalidOperationException("An alarm fired on startup within its minute.");
-        lastAlarmMinute = noon.AddMinutes(-1);
-        if (!CheckAlarmSchedule(noon) || pendingAlarms.Count != 2 ||
+        lastAlarmMinute = alarmTime.AddMinutes(-1);
+        if (!CheckAlarmSchedule(alarmTime) || pendingAlarms.Count != 2 ||
             alarms[0].Repeat != AlarmRepeat.Disabled || alarms[1].Repeat != AlarmRepeat.Daily)
             throw new InvalidOperationException("Daily, one-time, and disabled alarms were not handled correctly.");
-        if (CheckAlarmSchedule(noon.AddSeconds(20)) || pendingAlarms.Count != 2)
+        if (CheckAlarmSchedule(alarmTime.AddSeconds(20)) || pendingAlarms.Count != 2)
             throw new InvalidOperationException("Alarm fired twice in the same minute.");
-        DateTime nextBusinessDay = noon.AddDays(1);
+        DateTime nextBusinessDay = alarmTime.AddDays(1);
         if (CheckAlarmSchedule(nextBusinessDay) || pendingAlarms.Count != 3)
             throw new InvalidOperationException("Only the daily alarm should ring on the next day.");
-        DateTime saturday = noon.AddDays(2);
+        DateTime saturday = alarmTime.AddDays(2);
         if (CheckAlarmSchedule(saturday) || pendingAlarms.Count != 3)
             throw new InvalidOperationException("The recurring alarm fired on an unselected day.");
         // The scheduler's notice starts the first queued alarm as it loads, before its timer ticks.

@@ -113,8 +113,8 @@ internal sealed partial class DesktopClock
             // In compact mode outside wallpaper the reference size is capped at 24, so with
             // timeSize 96 the date must lie between 6 and 12; otherwise it must lie between 24 and
             // 48.
-            int expectedMinimum = compactMode && !wallpaperMode ? Math.Min(timeSize, 24) : timeSize;
-            if(dateSize<expectedMinimum/4.0||dateSize>expectedMinimum/2.0||timeSize<24)
+            int visibleTimeSize = compactMode && !wallpaperMode ? Math.Min(timeSize, 24) : timeSize;
+            if(dateSize<visibleTimeSize/4.0||dateSize>visibleTimeSize/2.0||timeSize<24)
                 throw new InvalidOperationException("Random date size is out of proportion to the clock.");
             // After one randomization the history must hold exactly the previous snapshot, and the
             // new settings must pass the same validation an import would apply.
@@ -391,8 +391,8 @@ internal sealed partial class DesktopClock
         customFrameColor=Colors.Gold;handColors[0]=Colors.Red;handColors[1]=Colors.Green;linkDigitalColors=true;
         // The saved text is taken while linking is on, then the colors are cleared and linking
         // turned off, so only the import can bring them back.
-        string linkedMeasure=SerializeSettings(true,false,null);customFrameColor=handColors[0]=handColors[1]=null;linkDigitalColors=false;
-        if(!ApplySavedSettings(linkedMeasure, true, null)||!linkDigitalColors)
+        string linkedSettings=SerializeSettings(true,false,null);customFrameColor=handColors[0]=handColors[1]=null;linkDigitalColors=false;
+        if(!ApplySavedSettings(linkedSettings, true, null)||!linkDigitalColors)
             throw new InvalidOperationException("Linked settings did not round-trip.");
         ApplyBackground(0);
         // With linking on, the hand colors drive the digital parts: hours red and minutes green
@@ -405,7 +405,7 @@ internal sealed partial class DesktopClock
             throw new InvalidOperationException("Linked digital colors were not applied correctly.");
         // Fields 12 and 13 of the saved string are overwritten with separate digital colors, which
         // must turn linking off when loaded.
-        string[] legacy=linkedMeasure.Split('|');legacy[12]="0000FF";legacy[13]="008000";
+        string[] legacy=linkedSettings.Split('|');legacy[12]="0000FF";legacy[13]="008000";
         if(!ApplySavedSettings(string.Join("|",legacy), true, null)||linkDigitalColors)
             throw new InvalidOperationException("Legacy digital colors did not migrate.");
         ApplyBackground(0);

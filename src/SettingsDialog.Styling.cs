@@ -155,28 +155,28 @@ internal sealed partial class DesktopClock : Window {
         labelContent.SetValue(FrameworkElement.VerticalAlignmentProperty,VerticalAlignment.Center);
         content.AppendChild(labelContent);
         frame.AppendChild(content);
-        var headerStyle = new ControlTemplate(typeof(System.Windows.Controls.Primitives.ToggleButton)) {
+        var headerTemplate = new ControlTemplate(typeof(System.Windows.Controls.Primitives.ToggleButton)) {
             VisualTree=frame };
         foreach (var dependency in new[]{System.Windows.Controls.Primitives.ToggleButton.IsMouseOverProperty, System.Windows.Controls.Primitives.ToggleButton.IsKeyboardFocusedProperty, System.Windows.Controls.Primitives.ToggleButton.IsCheckedProperty}) {
             var highlight = new Trigger { Property=dependency, Value=true };
             highlight.Setters.Add(new Setter(Border.BorderThicknessProperty,new Thickness(2),"GuideFrame"));
-            headerStyle.Triggers.Add(highlight);
+            headerTemplate.Triggers.Add(highlight);
         }
         var open = new Trigger { Property=System.Windows.Controls.Primitives.ToggleButton.IsCheckedProperty, Value=true };
         open.Setters.Add(new Setter(System.Windows.Shapes.Path.DataProperty,
                           System.Windows.Media.Geometry.Parse("M4,10 L8,6 L12,10"),"GuideChevron")); // up
-        headerStyle.Triggers.Add(open);
-        header.SetValue(Control.TemplateProperty,headerStyle);
+        headerTemplate.Triggers.Add(open);
+        header.SetValue(Control.TemplateProperty,headerTemplate);
         root.AppendChild(header);
         var body = new FrameworkElementFactory(typeof(ContentPresenter)); body.Name="GuideBody";
         body.SetValue(UIElement.VisibilityProperty,Visibility.Collapsed);
         body.SetBinding(ContentPresenter.ContentProperty,new System.Windows.Data.Binding("Content") { RelativeSource=System.Windows.Data.RelativeSource.TemplatedParent});
         body.SetBinding(ContentPresenter.ContentTemplateProperty,new System.Windows.Data.Binding("ContentTemplate") { RelativeSource=System.Windows.Data.RelativeSource.TemplatedParent});
         root.AppendChild(body);
-        var expanderStyle = new ControlTemplate(typeof(Expander)){VisualTree=root};
+        var expanderTemplate = new ControlTemplate(typeof(Expander)){VisualTree=root};
         var showBody = new Trigger { Property=Expander.IsExpandedProperty, Value=true };
         showBody.Setters.Add(new Setter(UIElement.VisibilityProperty,Visibility.Visible,"GuideBody"));
-        expanderStyle.Triggers.Add(showBody);
-        return expanderStyle;
+        expanderTemplate.Triggers.Add(showBody);
+        return expanderTemplate;
     }
 }
