@@ -378,13 +378,12 @@ internal sealed partial class DesktopClock : Window {
       int repeat;
       int minutes;
       int duration;
-      string encodedAudio;
-      string audio;
+      string audioText;
       if ((fields.Length == 4 || fields.Length == 5 || fields.Length == 7 || fields.Length == 8) &&
           int.TryParse(fields[0], out repeat) && repeat >= 0 && repeat <= 2 &&
           int.TryParse(fields[1], out minutes) && minutes >= 0 && minutes < 1440 &&
           int.TryParse(fields[2], out duration) && Array.IndexOf(AlarmDurations, duration) >= 0 &&
-          TryDecodeText(fields[3], out encodedAudio, 32767)) {
+          TryDecodeText(fields[3], out audioText, 32767)) {
         int weekdays = AllAlarmWeekdays;
         DateTime lastDate = DateTime.MinValue;
         // Weekday mask and last date are read only from lines with at least 7 fields. A mask
@@ -400,8 +399,7 @@ internal sealed partial class DesktopClock : Window {
         // Blink is read only from 8-field lines and must be 0 to 2, otherwise it is 0.
         if (fields.Length < 8 || !int.TryParse(fields[7], out blink) || blink < 0 || blink > 2) blink = 0;
         // Only the file name part of the stored audio text is kept.
-        audio = AlarmFileName(encodedAudio);
-        alarms[index] = new AlarmPreset((AlarmRepeat)repeat, minutes, duration, audio, weekdays, lastDate, blink);
+        alarms[index] = new AlarmPreset((AlarmRepeat)repeat, minutes, duration, AlarmFileName(audioText), weekdays, lastDate, blink);
       }
       else alarms[index] = new AlarmPreset(AlarmRepeat.Disabled, 7 * 60, 10, "", AllAlarmWeekdays, default(DateTime), 0);
       alarmLastDates[index] = DateTime.MinValue;

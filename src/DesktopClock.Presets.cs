@@ -39,8 +39,7 @@ internal sealed partial class DesktopClock : Window
         // The dialog starts in the preset folder only when that folder exists or could be created;
         // otherwise it keeps its default location.
         if (EnsureLocalFolder(PresetFolder)) dialog.InitialDirectory = PresetFolder;
-        bool? result = dialog.ShowDialog(SettingsOwner);
-        if (result != true) return;
+        if (dialog.ShowDialog(SettingsOwner) != true) return;
         try
         {
             // UTF8Encoding(true) writes a byte order mark, so readers that detect encodings see
@@ -192,8 +191,7 @@ internal sealed partial class DesktopClock : Window
         dialog.Content = layout;
         // Focus goes to the list once loaded, so arrow keys move the selection at once.
         dialog.Loaded += delegate { picker.Focus(); };
-        bool? result = dialog.ShowDialog();
-        return result == true ? picker.SelectedIndex : -1;
+        return dialog.ShowDialog() == true ? picker.SelectedIndex : -1;
     }
 
     private void ShowSettingsError(bool importing)

@@ -408,8 +408,7 @@ internal sealed partial class DesktopClock : Window {
             worldClockMode = false;
             ClearWorldClock();
         }
-        bool wallpaper = wallpaperMode;
-        bool small = compactMode && !wallpaper;
+        bool small = compactMode && !wallpaperMode;
         MinWidth = small ? 144 : 344;
         layout.Margin = new Thickness(small ? 7 : 12);
         digitalFrame.Padding = small ? new Thickness(6,3,6,3) : new Thickness(14,4,14,4);
@@ -431,8 +430,7 @@ internal sealed partial class DesktopClock : Window {
         dial.Margin = digitalDisplay.Margin = hideDate || CurrentAppearance.dateBelow ? new Thickness(0) : belowSpacing;
         // Compact mode caps the date at DefaultDateSize and the time at 24pt. The dial is 220 px
         // at 48pt, so 72pt gives 330 px, which compact mode clamps to the 120–148 range as 148.
-        double smallDate = Math.Min(dateSize, DefaultDateSize);
-        date.FontSize = (small ? smallDate : dateSize) * 96.0 / 72.0;
+        date.FontSize = (small ? Math.Min(dateSize, DefaultDateSize) : dateSize) * 96.0 / 72.0;
         double timeDisplaySize = (small ? Math.Min(timeSize, 24) : timeSize) * 96.0 / 72.0;
         time.FontSize = timeDisplaySize;
         digitalPeriod.FontSize = timeDisplaySize * 0.45;
@@ -526,8 +524,7 @@ internal sealed partial class DesktopClock : Window {
         bool visible = brandName.Trim().Length > 0;
         brandText.Text = brandName;
         brandBar.Visibility = !visible ? Visibility.Collapsed : (brandChromeHidden ? (wallpaperMode ? Visibility.Hidden : Visibility.Collapsed) : Visibility.Visible);
-        System.Windows.Media.Brush overlayText = date.Foreground;
-        brandBar.BorderBrush = overlayText;
+        brandBar.BorderBrush = date.Foreground;
         brandBar.Background = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromArgb(32,
             127, 127, 127)); brandBar.Margin = new Thickness(0,0,0,6);
         brandBar.Opacity = windowSurface.Opacity = 1;

@@ -266,9 +266,8 @@ internal sealed partial class DesktopClock : System.Windows.Window
         // ApplyBackground will paint.
         Action updatePreview = () =>
         {
-            int dir = picker.SelectedIndex;
             int position = (int)slider.Value;
-            preview.Background = MakeGradientBrush(start, end, dir, position);
+            preview.Background = MakeGradientBrush(start, end, picker.SelectedIndex, position);
             label.Content = offsetLabel + " (" + position.ToString(CultureInfo.CurrentCulture) + "%)";
         };
         slider.ValueChanged += (sender, e) => updatePreview();

@@ -223,8 +223,7 @@ internal sealed partial class DesktopClock : Window
         worldDifference.FontStyle = worldTitle.FontStyle;
         worldDifference.Foreground = worldTitle.Foreground;
         // The separator uses the custom frame color when one is set, otherwise slate gray.
-        var rule = customFrameColor.HasValue ? new SolidColorBrush(customFrameColor.Value) : Brushes.SlateGray;
-        worldSeparator.Background = rule;
+        worldSeparator.Background = customFrameColor.HasValue ? new SolidColorBrush(customFrameColor.Value) : Brushes.SlateGray;
         // An immediate update fills the title and difference at once; the scale, placement and fit
         // calls then follow because the card's size has changed.
         UpdateWorldClock(DateTime.UtcNow);
