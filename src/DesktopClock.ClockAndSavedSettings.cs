@@ -41,7 +41,6 @@ using WpfMenu = System.Windows.Controls.ContextMenu;
 using WpfMenuItem = System.Windows.Controls.MenuItem;
 using FormsTimer = System.Windows.Forms.Timer;
 using GraphicsImage = System.Drawing.Image;
-using ComparisonImage = System.Windows.Controls.Image;
 
 sealed partial class DesktopClock : System.Windows.Window {
     /// <summary>

@@ -20,22 +20,22 @@ using System.Windows.Threading;
 internal sealed partial class DesktopClock : Window
 {
     private void OnSurfaceMouseUp(object sender, System.Windows.Input.MouseButtonEventArgs e) { if (windowSurface.IsMouseCaptured) windowSurface.ReleaseMouseCapture(); }
-    private void OnWorkspaceMetricsSizeChanged(object sender, SizeChangedEventArgs e) { ApplyImagePan(); }
-    private void OnWorkspaceHostSizeChanged(object sender, SizeChangedEventArgs e) { QueueWorldClockFit(); }
-    private void OnClockFitHostLoaded(object sender, EventArgs e) { QueueWorldClockFit(); }
+    private void OnSurfaceSizeChanged(object sender, SizeChangedEventArgs e) { ApplyImagePan(); }
+    private void OnWindowSizeChanged(object sender, SizeChangedEventArgs e) { QueueWorldClockFit(); }
+    private void OnWindowLoaded(object sender, EventArgs e) { QueueWorldClockFit(); }
     private void OnLayoutUpdated(object sender, EventArgs e) { PositionFullscreenWorldDifference(); }
     /// <summary>
     /// Capture is released before the refit is queued, so the fit runs only after the drag on
     /// layout has ended.
     /// </summary>
-    private void OnClockHostMouseUp(object sender, System.Windows.Input.MouseButtonEventArgs e) { if (layout.IsMouseCaptured) layout.ReleaseMouseCapture(); QueueWorldClockFit(); }
+    private void OnLayoutMouseUp(object sender, System.Windows.Input.MouseButtonEventArgs e) { if (layout.IsMouseCaptured) layout.ReleaseMouseCapture(); QueueWorldClockFit(); }
     private void OnCloseClick(object sender, RoutedEventArgs e) { Close(); }
     private void OnMinimizeClick(object sender, RoutedEventArgs e) { WindowState = WindowState.Minimized; }
     /// <summary>
     /// Math.Max keeps the bar at least 1 wide, even when layout reports an ActualWidth of 0 because
     /// it has not been measured yet.
     /// </summary>
-    private void OnBrandRuleSizeChanged(object sender, SizeChangedEventArgs e) { brandBar.Width = Math.Max(1, layout.ActualWidth); }
+    private void OnLayoutSizeChanged(object sender, SizeChangedEventArgs e) { brandBar.Width = Math.Max(1, layout.ActualWidth); }
     private void OnSettingsClick(object sender, RoutedEventArgs e) { ShowSettings(); }
     private void OnStopAlarmClick(object sender, RoutedEventArgs e) { StopAlarms(); }
     /// <summary>
