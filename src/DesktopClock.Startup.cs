@@ -409,7 +409,7 @@ internal sealed partial class DesktopClock : Window {
 		Closed += (sender, e) => { timer.Stop(); hideTimer.Stop(); StopAlarmPreview(); StopAlarms(); ClearWorldClock(); };
 	}
 	private void AddAlarmSettings(Panel panel) {
-		SettingsHeading(panel, L("アラーム", AlarmSettingsValue), null);
+		SettingsHeading(panel, L("アラーム", "Alarms"), null);
 		ContentControl editor = new ContentControl { HorizontalContentAlignment = HorizontalAlignment.Stretch };
 		editor.IsVisibleChanged += delegate {
 			if (editor.Content == null) BuildAlarmEditor(editor); else StopAlarmPreview();

@@ -74,7 +74,7 @@ internal sealed partial class DesktopClock : Window
                 Panel alarmContent = (Panel)((ScrollViewer)alarmTab.Content).Content;
                 ContentControl alarmHost = (ContentControl)alarmContent.Children[1];
                 if (!Equals(((TextBlock)((Panel)alarmContent.Children[0])
-                        .Children[0]).Text, L("アラーム", AlarmSettingsValue)) ||
+                        .Children[0]).Text, L("アラーム", "Alarms")) ||
                     !Equals(((TextBlock)((Panel)alarmContent.Children[2])
                         .Children[0]).Text, L("プリセット", "Presets")))
                     throw new InvalidOperationException("Alarm or preset section is missing.");

@@ -80,7 +80,7 @@ internal sealed partial class DesktopClock : Window {
         if (title == L("日付", "Date")) geometry = "M5,5 H19 Q21,5 21,7 V19 Q21,21 19,21 H5 Q3,21 3,19 V7 Q3,5 5,5 M7,3 V7 M17,3 V7 M3,10 H21 M7,14 H9 M12,14 H14 M7,18 H9 M12,18 H14"; // calendar-days
         else if (title == L("時刻", "Time")) geometry = "M12,3 A9,9 0 1 1 11.999,3 M12,7 V12 L16,15"; // clock
         else if (title == L("時計の外観", "Clock appearance")) geometry = "M12,3 C6,3 3,7 3,12 C3,17 7,21 12,21 H14 C16,21 17,19 15,17 C14,15 16,14 18,14 H19 C22,14 22,10 20,7 C18,4 15,3 12,3 M7,9 A1,1 0 1 1 6.999,9 M11,6 A1,1 0 1 1 10.999,6 M16,7 A1,1 0 1 1 15.999,7 M6,14 A1,1 0 1 1 5.999,14"; // palette
-        else if (title == L("アラーム", AlarmSettingsValue)) geometry = "M6,10 Q6,5 12,5 Q18,5 18,10 V15 L20,18 H4 L6,15 Z M10,21 H14 M12,3 V5"; // bell
+        else if (title == L("アラーム", "Alarms")) geometry = "M6,10 Q6,5 12,5 Q18,5 18,10 V15 L20,18 H4 L6,15 Z M10,21 H14 M12,3 V5"; // bell
         else if (title == L("プリセット", "Presets")) geometry = "M3,8 V5 H10 L13,8 H21 V20 H3 Z M3,10 H21"; // folder-open
         else if (title == L("お気に入り", "Favorites")) geometry = "M12,3 L14.8,8.8 L21,9.7 L16.5,14.1 L17.6,20.5 L12,17.5 L6.4,20.5 L7.5,14.1 L3,9.7 L9.2,8.8 Z"; // star
         else if (title == L("言語", "Language")) geometry = "M12,3 A9,9 0 1 1 11.999,3 M3,12 H21 M12,3 C6,7 6,17 12,21 C18,17 18,7 12,3 M5,7 H19 M5,17 H19"; // globe

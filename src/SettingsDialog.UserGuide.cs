@@ -9,7 +9,7 @@ internal sealed partial class DesktopClock : Window {
         if (title == L("時計の外観", "Clock appearance")) return "appearance";
         if (title == L("日付", "Date")) return "date";
         if (title == L("時刻", "Time")) return "time";
-        if (title == L("アラーム", AlarmSettingsValue)) return "alarms";
+        if (title == L("アラーム", "Alarms")) return "alarms";
         if (title == L("プリセット", "Presets")) return "presets";
         if (title == L("お気に入り", "Favorites")) return "favorites";
         if (title == L("言語", "Language")) return "language";
