@@ -261,17 +261,17 @@ sealed partial class DesktopClock : System.Windows.Window {
     }
 
     // 名前だけでは見た目が分からないため、選んだ文字で確かめてから決める
-    void ChooseDateFont(bool clockFont) {
+    void ChooseFont(bool clockFont) {
         // The list is sorted by localized name. Picker entry 0 is "default", so picker index k
-        // maps to fontNames[k - 1].
-        List<FontFamily> fontNames = new List<FontFamily>(System.Windows.Media.Fonts.SystemFontFamilies);
-        fontNames.Sort((left, right) => StringComparer.CurrentCultureIgnoreCase.Compare(FontDisplayName(left), FontDisplayName(right)));
+        // maps to fontFamilies[k - 1].
+        List<FontFamily> fontFamilies = new List<FontFamily>(System.Windows.Media.Fonts.SystemFontFamilies);
+        fontFamilies.Sort((left, right) => StringComparer.CurrentCultureIgnoreCase.Compare(FontDisplayName(left), FontDisplayName(right)));
         ComboBox picker = new ComboBox { MinWidth = 295, MaxDropDownHeight = 260 };
         picker.Items.Add(L("既定のフォント", "Default font"));
-        foreach (FontFamily font in fontNames) picker.Items.Add(FontDisplayName(font));
+        foreach (FontFamily font in fontFamilies) picker.Items.Add(FontDisplayName(font));
         // When the stored name is not installed, FindIndex returns -1 and the picker selects entry
         // 0, the default.
-        int selected = fontNames.FindIndex(font => string.Equals(font.Source, clockFont ? CurrentAppearance.timeFontName : dateFontName, StringComparison.OrdinalIgnoreCase));
+        int selected = fontFamilies.FindIndex(font => string.Equals(font.Source, clockFont ? CurrentAppearance.timeFontName : dateFontName, StringComparison.OrdinalIgnoreCase));
         picker.SelectedIndex = selected + 1;
 
         TextBlock preview = new TextBlock { Margin = new Thickness(0, 12, 0, 12), FontSize = 20,
@@ -279,7 +279,7 @@ sealed partial class DesktopClock : System.Windows.Window {
         Action updatePreview = () => {
             // The preview shows the date, dial numerals and a time in the chosen family, with the
             // bold and italic flags of whichever text is being edited.
-            FontFamily selectedFont = picker.SelectedIndex > 0 ? fontNames[picker.SelectedIndex - 1] : null;
+            FontFamily selectedFont = picker.SelectedIndex > 0 ? fontFamilies[picker.SelectedIndex - 1] : null;
             preview.FontFamily = selectedFont ?? DefaultTimeFont;
             preview.FontWeight = clockFont ? CurrentAppearance.timeFontBold ? System.Windows.FontWeights.Bold : System.Windows.FontWeights.Normal : CurrentAppearance.fontBold ? System.Windows.FontWeights.Bold : System.Windows.FontWeights.Normal;
             preview.FontStyle = clockFont ? CurrentAppearance.timeFontItalic ? System.Windows.FontStyles.Italic : System.Windows.FontStyles.Normal : CurrentAppearance.fontItalic ? System.Windows.FontStyles.Italic : System.Windows.FontStyles.Normal;
@@ -302,7 +302,7 @@ sealed partial class DesktopClock : System.Windows.Window {
         // Cancelling leaves both font names untouched. The stored value is the family Source, or
         // an empty string for the default, which ApplyDateFont then matches to nothing.
         if (dialog.ShowDialog() != true) return;
-        string selectedName = picker.SelectedIndex > 0 ? fontNames[picker.SelectedIndex - 1].Source : "";
+        string selectedName = picker.SelectedIndex > 0 ? fontFamilies[picker.SelectedIndex - 1].Source : "";
         if (clockFont) CurrentAppearance.timeFontName = selectedName; else dateFontName = selectedName;
         ApplyDateFont();
     }

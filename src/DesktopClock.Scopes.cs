@@ -680,7 +680,7 @@ internal sealed partial class DesktopClock : Window
         public void ChooseDateFont()
         {
             // False selects the date font; ChooseTimeFont passes true for the time font.
-            clock.ChooseDateFont(false);
+            clock.ChooseFont(false);
             apply();
         }
 
@@ -730,7 +730,7 @@ internal sealed partial class DesktopClock : Window
 
         public void ChooseTimeFont()
         {
-            clock.ChooseDateFont(true);
+            clock.ChooseFont(true);
             apply();
         }
 

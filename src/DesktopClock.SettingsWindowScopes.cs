@@ -188,7 +188,7 @@ internal sealed partial class DesktopClock : Window {
         }
     }
     private sealed class FontDialogScope {
-        public List<FontFamily> fontNames;
+        public List<FontFamily> fontFamilies;
         public ComboBox picker;
         public TextBlock preview;
         public Action updatePreview;
@@ -202,8 +202,8 @@ internal sealed partial class DesktopClock : Window {
         /// </summary>
         public bool IsCurrentFont(FontFamily font) { return string.Equals(font.Source, clockFont ? clock.CurrentAppearance.timeFontName : clock.dateFontName, StringComparison.OrdinalIgnoreCase); }
         public void UpdatePreview() {
-            // Row 0 maps to the system message font, so row i shows fontNames[i - 1].
-            preview.FontFamily = picker.SelectedIndex > 0 ? fontNames[picker.SelectedIndex - 1] : SystemFonts.MessageFontFamily;
+            // Row 0 maps to the system message font, so row i shows fontFamilies[i - 1].
+            preview.FontFamily = picker.SelectedIndex > 0 ? fontFamilies[picker.SelectedIndex - 1] : SystemFonts.MessageFontFamily;
             // Weight and style copy the live time or date text, so only the family differs in the
             // preview.
             preview.FontWeight = clockFont ? clock.time.FontWeight : clock.date.FontWeight;
